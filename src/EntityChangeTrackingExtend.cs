@@ -1,0 +1,246 @@
+using System.ComponentModel;
+using System.Reflection;
+
+namespace TALVARIO.Util;
+
+public static class EntityChangeTrackingExtend
+{
+    /// <summary>
+    /// 实体变更日志扩展方法
+    /// </summary>
+    /// <typeparam name="T"></typeparam>
+    /// <param name="oldT"></param>
+    /// <param name="newT"></param>
+    /// <returns></returns>
+    public static ChangeLog EntityChangeLogExtend<T>(this T oldT, T newT)
+    {
+        // A null side is rejected here. A missing child object or list below this level is handled
+        // by substituting a blank instance instead.
+        if (oldT == null || newT == null) throw new Exception("参与对比实体都不能为NULL！");
+
+        EntityChangeLog changeLog = new EntityChangeLog();
+
+        Type entityAttrType = typeof(EntityChangeTrackingAttribute);
+
+        // If T has no tracking attribute, the result is a ChangeLog with an empty Logs list and no
+        // error.
+        if (Attribute.IsDefined(typeof(T), entityAttrType))
+        {
+            //获取类型定义特性
+            EntityChangeTrackingAttribute ecAttr =
+                (EntityChangeTrackingAttribute)typeof(T).GetCustomAttribute(entityAttrType);
+            changeLog.Operator = "更新";
+            changeLog.DisplayName = ecAttr.DisplayName;
+            changeLog.ClassName = ecAttr.EntityType.Name;
+
+            GenerateChangeLog(oldT, newT, ecAttr.EntityType, changeLog);
+        }
+
+        ChangeLog rLog = new ChangeLog();
+
+        LogFormat(changeLog, rLog);
+
+        return rLog;
+    }
+
+    /// <summary>
+    /// Flattens the tree depth-first into log.Logs. A node's own items come before its children's
+    /// items. A node with no items adds no entry, but its children are still visited.
+    /// </summary>
+    private static void LogFormat(EntityChangeLog logData, ChangeLog log)
+    {
+        if (logData == null) return;
+        if (logData.Items.Count > 0)
+        {
+            LogData itemLog = new LogData() { ItemName = logData.DisplayName, OperatName = logData.Operator };
+            logData.Items.ForEach((item) =>
+            {
+                itemLog.Logs.Add(new LogItem() { ItemName = item.DisplayName, OldValue = item.OldValue, NewValue = item.NewValue });
+            });
+            if (itemLog.Logs.Count > 0) log.Logs.Add(itemLog);
+        }
+
+        if (logData.Logs.Count > 0)
+        {
+            logData.Logs.ForEach((item) =>
+            {
+                LogFormat(item, log);
+            });
+        }
+    }
+
+
+    /// <summary>
+    /// 生成实体变更日志
+    /// </summary>
+    /// <param name="oldT"></param>
+    /// <param name="newT"></param>
+    /// <param name="entityType"></param>
+    /// <param name="echangeLog"></param>
+    private static void GenerateChangeLog(object oldT, object newT, Type entityType, EntityChangeLog echangeLog)
+    {
+        Type itemAttrType = typeof(EntityChangeTrackingItemAttribute);
+        PropertyInfo[] pros = entityType.GetProperties();
+
+        // Any exception while comparing one property skips only that property. The rest of the
+        // entity is still compared.
+        foreach (PropertyInfo item in pros)//逐一加载属性特性
+        {
+            EntityChangeTrackingItemAttribute ecItemAttr =
+                (EntityChangeTrackingItemAttribute)item.GetCustomAttribute(itemAttrType);
+            if (ecItemAttr == null || ecItemAttr.Ignore) continue;
+
+            try
+            {
+                switch (ecItemAttr.SubItemSort)
+                {
+                    case EnumSubItemSort.GeneralProperty:
+                        object oldV = item.GetValue(oldT) ?? null;
+                        object newV = item.GetValue(newT) ?? null;
+
+                        if (oldV == null && newV == null) continue;
+                        // Equal values are compared with Equals, not reference equality, so boxed
+                        // value types with the same value count as unchanged.
+                        if (oldV != null && newV != null && oldV.Equals(newV)) continue;
+
+
+                        string oldValue = oldV?.ToString();
+                        string newValue = newV?.ToString();
+
+                        if (oldValue.IsNullOrEmpty() && newValue.IsNullOrEmpty()) continue;
+
+                        // For enums, the text shown is the member's Description attribute instead
+                        // of its name. Both sides must resolve, or the whole property is skipped
+                        // by the catch.
+                        if (ecItemAttr.SubItemType != null && ecItemAttr.SubItemType.IsEnum)
+                        {
+                            oldValue = ((DescriptionAttribute)Attribute.GetCustomAttribute(
+                                ecItemAttr.SubItemType.GetField(oldV.ToString()), typeof(DescriptionAttribute))).Description;
+
+                            newValue = ((DescriptionAttribute)Attribute.GetCustomAttribute(
+                                ecItemAttr.SubItemType.GetField(newV.ToString()), typeof(DescriptionAttribute))).Description;
+                        }
+
+                        string name = string.IsNullOrWhiteSpace(ecItemAttr.DisplayName)
+                           ? item.Name : ecItemAttr.DisplayName;
+
+                        EntityChangeLogItem citem = new EntityChangeLogItem(name, oldValue, newValue);
+                        echangeLog.Items.Add(citem);
+
+                        break;
+                    case EnumSubItemSort.Subclass:
+                        object oldS = item.GetValue(oldT) ?? null;
+                        object newS = item.GetValue(newT) ?? null;
+                        if (oldS == null && newS == null) continue;
+
+                        EntityChangeLog eclog = new EntityChangeLog();
+                        eclog.Operator = GetOperator(oldS, newS);
+                        eclog.DisplayName = ecItemAttr.DisplayName;
+                        eclog.ClassName = ecItemAttr.SubItemType.Name;
+
+                        // A missing side becomes a default instance, so a deletion shows every
+                        // tracked field going to its default. An insertion shows every field
+                        // coming from its default.
+                        if (oldS == null) oldS = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+                        if (newS == null) newS = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+
+                        GenerateChangeLog(oldS, newS, ecItemAttr.SubItemType, eclog);
+
+                        echangeLog.Logs.Add(eclog);
+
+                        break;
+                    case EnumSubItemSort.SubclassSet:
+                        IEnumerable<IEntityChange> oldList = (item.GetValue(oldT) as IEnumerable<IEntityChange>) ?? new List<IEntityChange>();
+                        IEnumerable<IEntityChange> listN = (item.GetValue(newT) as IEnumerable<IEntityChange>) ?? new List<IEntityChange>();
+                        if (oldList.Count() == 0 && listN.Count() == 0) continue;
+
+                        EntityChangeLog eclogSet = new EntityChangeLog();
+                        eclogSet.Operator = "被更改";
+                        eclogSet.DisplayName = ecItemAttr.DisplayName;
+                        eclogSet.ClassName = ecItemAttr.SubItemType.Name;
+
+                        // Old and new entries are paired by Identifies across every combination.
+                        // An id that appears twice on one side yields one update per pairing.
+                        var Updates = oldList.SelectMany(o => listN, (o, n) => new { o, n }).Where(a => a.o.Identifies == a.n.Identifies).Select(a => new Tuple<IEntityChange, IEntityChange>(a.o, a.n)).ToList();
+
+                        foreach (var a in Updates)
+                        {
+                            EntityChangeLog UupdateSub = new EntityChangeLog();
+                            UupdateSub.Operator = "更新";
+                            UupdateSub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            UupdateSub.ClassName = ecItemAttr.SubItemType.Name;
+                            GenerateChangeLog(a.Item1, a.Item2, ecItemAttr.SubItemType, UupdateSub);
+                            eclogSet.Logs.Add(UupdateSub);
+                        }
+
+                        //被删除的
+                        List<IEntityChange> deletes = oldList.Except(listN, new EntityChangeComparer()).ToList();
+                        foreach (IEntityChange o in deletes)
+                        {
+                            EntityChangeLog eventitySub = new EntityChangeLog();
+                            eventitySub.Operator = "删除";
+                            eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            eventitySub.ClassName = ecItemAttr.SubItemType.Name;
+
+                            object newO = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+
+                            GenerateChangeLog(o, newO, ecItemAttr.SubItemType, eventitySub);
+
+                            eclogSet.Logs.Add(eventitySub);
+                        }
+
+
+                        //被新增的
+                        List<IEntityChange> inserts = listN.Except(oldList, new EntityChangeComparer()).ToList();
+                        foreach (IEntityChange n in inserts)
+                        {
+                            EntityChangeLog eventitySub = new EntityChangeLog();
+                            eventitySub.Operator = "添加";
+                            eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            eventitySub.ClassName = ecItemAttr.SubItemType.Name;
+
+                            object oldO = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+
+                            GenerateChangeLog(oldO, n, ecItemAttr.SubItemType, eventitySub);
+
+                            eclogSet.Logs.Add(eventitySub);
+                        }
+
+                        echangeLog.Logs.Add(eclogSet);
+
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                continue;
+            }
+        }
+    }
+    /// <summary>
+    /// Both sides non-null counts as an update, even when nothing inside changed.
+    /// </summary>
+    private static string GetOperator(object oldT, object newT)
+    {
+        if (oldT != null && newT == null) return "删除";
+        else if (oldT == null && newT != null) return "添加";
+        else return "更新";
+    }
+}
+
+/// <summary>
+/// Entries are equal when their Identifies are equal. The hash uses the same key, so Except matches
+/// entries by id only.
+/// </summary>
+public class EntityChangeComparer : IEqualityComparer<IEntityChange>
+{
+    public bool Equals(IEntityChange x, IEntityChange y)
+    {
+        return x.Identifies == y.Identifies;
+    }
+
+    public int GetHashCode(IEntityChange obj)
+    {
+        return obj.Identifies.GetHashCode();
+    }
+}
