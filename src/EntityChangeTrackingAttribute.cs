@@ -62,8 +62,8 @@ public class EntityChangeTrackingItemAttribute : Attribute
     }
 
     /// <summary>
-    /// For Subclass and SubclassSet, type must be constructible with no arguments from this
-    /// assembly. The engine creates blank instances of it to stand in for a missing side.
+    /// For Subclass and SubclassSet, type must be constructible with no arguments. The engine
+    /// creates blank instances of it to stand in for a missing side.
     /// </summary>
     public EntityChangeTrackingItemAttribute(string displayName, EnumSubItemSort sort, Type type, bool ignore = false)
     {

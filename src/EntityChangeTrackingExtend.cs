@@ -141,8 +141,8 @@ public static class EntityChangeTrackingExtend
                         // A missing side becomes a default instance, so a deletion shows every
                         // tracked field going to its default. An insertion shows every field
                         // coming from its default.
-                        if (oldS == null) oldS = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
-                        if (newS == null) newS = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+                        if (oldS == null) oldS = Activator.CreateInstance(ecItemAttr.SubItemType);
+                        if (newS == null) newS = Activator.CreateInstance(ecItemAttr.SubItemType);
 
                         GenerateChangeLog(oldS, newS, ecItemAttr.SubItemType, eclog);
 
@@ -182,7 +182,7 @@ public static class EntityChangeTrackingExtend
                             eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
                             eventitySub.ClassName = ecItemAttr.SubItemType.Name;
 
-                            object newO = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+                            object newO = Activator.CreateInstance(ecItemAttr.SubItemType);
 
                             GenerateChangeLog(o, newO, ecItemAttr.SubItemType, eventitySub);
 
@@ -199,7 +199,7 @@ public static class EntityChangeTrackingExtend
                             eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
                             eventitySub.ClassName = ecItemAttr.SubItemType.Name;
 
-                            object oldO = Assembly.GetExecutingAssembly().CreateInstance(ecItemAttr.SubItemType.FullName);
+                            object oldO = Activator.CreateInstance(ecItemAttr.SubItemType);
 
                             GenerateChangeLog(oldO, n, ecItemAttr.SubItemType, eventitySub);
 
