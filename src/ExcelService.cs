@@ -972,6 +972,10 @@ namespace TALVARIO.Util
 
         public static void ExcelToHtml(MemoryStream ms, string htmlUrl)
         {
+            IWorkbook workbook = WorkbookFactory.Create(new MemoryStream(ms.ToArray()));
+            NPOI.SS.Converter.ExcelToHtmlConverter converter = new NPOI.SS.Converter.ExcelToHtmlConverter();
+            converter.ProcessWorkbook(workbook);
+            converter.Document.Save(htmlUrl);
         }
 
         /// <summary>
