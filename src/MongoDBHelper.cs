@@ -211,7 +211,7 @@ namespace TALVARIO.Util
         private static List<UpdateDefinition<TDoc>> BuildUpdateDefinition<TDoc>(Object doc, string parent)
         {
             List<UpdateDefinition<TDoc>> list = new List<UpdateDefinition<TDoc>>();
-            var properties = typeof(TDoc).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            var properties = doc.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
             foreach (System.Reflection.PropertyInfo pi in properties)
             {
                 // With parent "Address", a property City becomes the path "Address.City".
@@ -229,9 +229,9 @@ namespace TALVARIO.Util
                         foreach (Object item in (o as System.Collections.IList))
                         {
 
-                            if (item.GetType().IsClass || item.GetType().IsInterface)
+                            if ((item.GetType().IsClass || item.GetType().IsInterface) && !(item is string))
                             {
-                                list.AddRange(BuildUpdateDefinition<TDoc>(doc, $"{fieldName}.{i}"));
+                                list.AddRange(BuildUpdateDefinition<TDoc>(item, $"{fieldName}.{i}"));
                             }
                             else
                             {
