@@ -8,7 +8,7 @@ packages=()
 dpkg -s libgdiplus >/dev/null 2>&1 || packages+=(libgdiplus)
 command -v redis-server >/dev/null 2>&1 || packages+=(redis-server)
 if [ ${#packages[@]} -gt 0 ]; then
-  apt-get update && apt-get install -y "${packages[@]}" || exit 1
+  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y "${packages[@]}" || exit 1
 fi
 [ -d stubs/mongo/node_modules ] || (cd stubs/mongo && npm ci) || exit 1
 

@@ -85,7 +85,7 @@ public class ExcelTests
 
     private static string Text(ISheet sheet, int row, int col) => sheet.GetRow(row)?.GetCell(col)?.ToString() ?? "";
 
-    private static void AssertTemplateExport(ExportCall export, string type)
+    private static void AssertTemplateExport(ExportCall export, Func<DataSet, string, IWorkbook> exportFile, string type)
     {
         IWorkbook book = export(Template(type), Data(), type, false);
 
@@ -110,6 +110,11 @@ public class ExcelTests
 
         var error = Assert.Throws<Exception>(() => export(Template(type, withConfig: false), Data(), type, true));
         Assert.Equal("模板异常，请检查模板里是否有Config工作表！", error.Message);
+
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + type);
+        File.WriteAllBytes(path, Template(type));
+        Assert.Equal("Report", Text(exportFile(Data(), path).GetSheetAt(0), 0, 0));
+        File.Delete(path);
     }
 
     [Theory]
@@ -117,11 +122,7 @@ public class ExcelTests
     [InlineData("xlsx")]
     public void ExcelHandlerFillsTemplate(string type)
     {
-        AssertTemplateExport((t, d, x, edit) => ExcelHandler.Export(t, d, x, edit), type);
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + type);
-        File.WriteAllBytes(path, Template(type));
-        Assert.Equal("Report", Text(ExcelHandler.ExprotExcel(Data(), path).GetSheetAt(0), 0, 0));
-        File.Delete(path);
+        AssertTemplateExport((t, d, x, edit) => ExcelHandler.Export(t, d, x, edit), ExcelHandler.ExprotExcel, type);
     }
 
     [Theory]
@@ -129,11 +130,7 @@ public class ExcelTests
     [InlineData("xlsx")]
     public void ExcelServiceFillsTemplate(string type)
     {
-        AssertTemplateExport((t, d, x, edit) => ExcelService.Export(t, d, x, edit), type);
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + type);
-        File.WriteAllBytes(path, Template(type));
-        Assert.Equal("Report", Text(ExcelService.ExprotExcel(Data(), path).GetSheetAt(0), 0, 0));
-        File.Delete(path);
+        AssertTemplateExport((t, d, x, edit) => ExcelService.Export(t, d, x, edit), ExcelService.ExprotExcel, type);
     }
 
     [Fact]

@@ -58,7 +58,6 @@ public class Mapper
                     case bool b: cell.SetCellValue(b); break;
                     case DateTime d: cell.SetCellValue(d); cell.CellStyle = dateStyle; break;
                     case string s: cell.SetCellValue(s); break;
-                    case Enum e: cell.SetCellValue(e.ToString()); break;
                     case IConvertible c when value.GetType().IsPrimitive || value is decimal:
                         cell.SetCellValue(c.ToDouble(null)); break;
                     default: cell.SetCellValue(value.ToString()); break;
@@ -130,7 +129,6 @@ public class Mapper
         if (target == typeof(string)) return cell.ToString();
         if (target == typeof(DateTime))
             return cellType == CellType.Numeric ? cell.DateCellValue.Value : DateTime.Parse(cell.StringCellValue);
-        if (target.IsEnum) return Enum.Parse(target, cell.StringCellValue);
         object value = cellType switch
         {
             CellType.Numeric => cell.NumericCellValue,
