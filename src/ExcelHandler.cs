@@ -239,7 +239,7 @@ namespace TALVARIO.Util {
                                     } else {
 
                                         foreach (Match mk in ms) {
-                                            key = mk.Groups[0].Value;
+                                            key = mk.Groups[0].Value.Replace(":unlock", string.Empty);
                                             if (value.IndexOf(":unlock}") != -1) {
                                                 // Queues the cell for unlocking. The key is
                                                 // "row,col,GUID"; only the first two parts are read
@@ -247,7 +247,6 @@ namespace TALVARIO.Util {
                                                 // holds several placeholders.
                                                 htFixUnlock.Add(rowIndex.ToString() + "," + colIndex.ToString() + "," + Guid.NewGuid().ToString(), cell.CellStyle);
                                                 value = value.Replace(":unlock", string.Empty);
-                                                key = key.Replace(":unlock", string.Empty);
                                             }
                                             // If ".blank" appears anywhere in the cell, every
                                             // placeholder in that cell is erased.
@@ -365,8 +364,13 @@ namespace TALVARIO.Util {
                                     try {
                                         // Deletes the template row by shifting the rows below it
                                         // up by one. rowcnt-- then re-reads the same index, which
-                                        // now holds the next row.
+                                        // now holds the next row. NPOI's ShiftRows drops the merged
+                                        // regions of the rows it moves, so those are moved here.
+                                        List<int> below = Enumerable.Range(0, sheetContent.NumMergedRegions).Where(m => sheetContent.GetMergedRegion(m).FirstRow > rowcnt).ToList();
+                                        List<NPOI.SS.Util.CellRangeAddress> moved = below.Select(sheetContent.GetMergedRegion).ToList();
+                                        sheetContent.RemoveMergedRegions(below);
                                         sheetContent.ShiftRows(rowcnt + 1, sheetContent.LastRowNum, -1, true, false);
+                                        foreach (NPOI.SS.Util.CellRangeAddress range in moved) sheetContent.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow - 1, range.LastRow - 1, range.FirstColumn, range.LastColumn));
                                     } catch (Exception ex) {
                                         string msg = ex.Message;
                                     }
@@ -538,7 +542,7 @@ namespace TALVARIO.Util {
             }
 
             // Moves everything under the template row down by insertRows to make room. Merged
-            // regions are not shifted here; CheckAndMerged adds new ones for each created cell.
+            // regions are not shifted here; CheckAndMerged adds new ones for each created row.
             sheet.ShiftRows(starRow + 1, sheet.LastRowNum, insertRows, true, false);
             for (int i = 0; i < insertRows; i++) {
 
@@ -601,10 +605,9 @@ namespace TALVARIO.Util {
 
                                 foreach (Match mk in ms) {
                                     objname = mk.Groups[0].Value.Split('.')[0].ToString();
-                                    fieldname = mk.Groups[0].Value.Split('.')[1].ToString();
+                                    fieldname = mk.Groups[0].Value.Split('.')[1].Replace(":unlock", string.Empty);
                                     if (value.IndexOf(":unlock}") != -1) {
                                         value = value.Replace(":unlock", string.Empty);
-                                        fieldname = fieldname.Replace(":unlock", string.Empty);
                                         // The cell is registered under starRow + i. The GUID
                                         // suffix lets the same cell be added more than once
                                         // without a duplicate-key error.
@@ -676,7 +679,8 @@ namespace TALVARIO.Util {
             bool isByRowMerged = false;
             GetMergedInfo(sheet, rowIndex, colIndex, out range, out isByRowMerged);
 
-            if (isByRowMerged) {
+            // Only the region's first column adds it, so each new row gets it once.
+            if (isByRowMerged && colIndex == range.FirstColumn) {
                 if (range.FirstRow != range.LastRow) {
                     // The template cell is part of a merge spanning several rows. A region is
                     // added from FirstRow - addRows + 1 to LastRow. With a range of rows 3..5 and

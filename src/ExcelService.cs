@@ -306,7 +306,7 @@ namespace TALVARIO.Util
                                     {
                                         foreach (Match match in matches)
                                         {
-                                            _aliasName = match.Groups[0].Value;
+                                            _aliasName = match.Groups[0].Value.Replace(":unlock", string.Empty);
                                             // The test looks at the whole cell string, not the
                                             // current match. Once ":unlock" is removed on the
                                             // first match, later matches do not register again.
@@ -316,7 +316,6 @@ namespace TALVARIO.Util
                                             {
                                                 _unlockCell.Add(i.ToString() + "," + j.ToString() + "," + Guid.NewGuid().ToString(), cell.CellStyle);
                                                 cellstring = cellstring.Replace(":unlock", string.Empty);
-                                                _aliasName = _aliasName.Replace(":unlock", string.Empty);
                                             }
 
                                             // Also checks the whole cell, so one ".blank" anywhere
@@ -452,7 +451,13 @@ namespace TALVARIO.Util
                                 {
                                     try
                                     {
+                                        // NPOI's ShiftRows drops the merged regions of the rows it
+                                        // moves, so those below the deleted row are moved here.
+                                        List<int> below = Enumerable.Range(0, sheet.NumMergedRegions).Where(m => sheet.GetMergedRegion(m).FirstRow > i).ToList();
+                                        List<CellRangeAddress> moved = below.Select(sheet.GetMergedRegion).ToList();
+                                        sheet.RemoveMergedRegions(below);
                                         sheet.ShiftRows(i + 1, sheet.LastRowNum, -1, true, false);
+                                        foreach (CellRangeAddress range in moved) sheet.AddMergedRegion(new CellRangeAddress(range.FirstRow - 1, range.LastRow - 1, range.FirstColumn, range.LastColumn));
                                     }
                                     catch (Exception ex)
                                     {
@@ -649,7 +654,7 @@ namespace TALVARIO.Util
                     celltest.CellStyle = cell.CellStyle;
                     celltest.SetCellType(cell.CellType);
 
-                    // This is called for every new cell and adds a new merged region each time, in
+                    // This is called for every new cell; it adds a merged region once a row, in
                     // line with the template cell's merge.
                     CheckAndMerged(sheet, starRow, firstindex, rowlines, starRow + i + 1);
 
@@ -720,11 +725,10 @@ namespace TALVARIO.Util
                                 foreach (Match match in matches)
                                 {
                                     tablename = match.Groups[0].Value.Split('.')[0].ToString();
-                                    columnname = match.Groups[0].Value.Split('.')[1].ToString();
+                                    columnname = match.Groups[0].Value.Split('.')[1].Replace(":unlock", string.Empty);
                                     if (cellstring.IndexOf(":unlock}") != -1)//一次性解锁多个变量也只会解锁一个字段
                                     {
                                         cellstring = cellstring.Replace(":unlock", string.Empty);
-                                        columnname = columnname.Replace(":unlock", string.Empty);
                                         // The key uses starRow + i, which is one row above the new
                                         // row (starRow + i + 1). It is also checked against the
                                         // later ShiftRows adjustments.
@@ -805,7 +809,8 @@ namespace TALVARIO.Util
             bool isByRowMerged = false;
             CellRangeAddress range = null;
             GetMergedInfo(sheet, rowIndex, colIndex, out range, out isByRowMerged);
-            if (isByRowMerged)
+            // Only the region's first column adds it, so each new row gets it once.
+            if (isByRowMerged && colIndex == range.FirstColumn)
             {
                 // A region spanning several rows is stretched upward to start addRows - 1 rows
                 // above its first row. A single-row region is copied onto the new row currRows.

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using TALVARIO.Util;
 using Xunit;
@@ -50,8 +51,9 @@ public class ExcelTests
     {
         IWorkbook book = NewWorkbook(type);
         ISheet content = book.CreateSheet("Content");
-        Row(content, 0, "{$h.Title}", "{$h.Total}", "Total {$h.Total} of {$h.Title}", "{$h.Logo}", "Note {$h.Note:unlock}");
-        Row(content, 1, "{!row.Item}", "{!row.Qty}", "#{!row.Item}-{!row.Qty}");
+        Row(content, 0, "{$h.Title}", "{$h.Total}", "Total {$h.Total} of {$h.Title}", "{$h.Logo}", "{$h.Title} note {$h.Note:unlock}");
+        Row(content, 1, "{!row.Item}", "{!row.Qty}", "#{!row.Item}-{!row.Qty:unlock}", "", "");
+        content.AddMergedRegion(new CellRangeAddress(1, 1, 3, 4));
         Row(content, 2, "Footer");
         if (withConfig)
         {
@@ -98,14 +100,16 @@ public class ExcelTests
         Assert.Equal("Total 12.5 of Report", Text(sheet, 0, 2));
         Assert.Equal("", Text(sheet, 0, 3));
         Assert.Single(book.GetAllPictures());
-        Assert.Equal("Note n", Text(sheet, 0, 4));
+        Assert.Equal("Report note n", Text(sheet, 0, 4));
         Assert.True(sheet.Protect);
         Assert.False(sheet.GetRow(0).GetCell(4).CellStyle.IsLocked);
         Assert.True(sheet.GetRow(0).GetCell(0).CellStyle.IsLocked);
+        Assert.False(sheet.GetRow(2).GetCell(2).CellStyle.IsLocked);
 
         Assert.Equal(("Pen", 3.0, "#Pen-3"), (Text(sheet, 1, 0), sheet.GetRow(1).GetCell(1).NumericCellValue, Text(sheet, 1, 2)));
         Assert.Equal(("Ink", "5", "#Ink-5"), (Text(sheet, 2, 0), Text(sheet, 2, 1), Text(sheet, 2, 2)));
         Assert.Equal("", Text(sheet, 3, 0)); // fixLines pads the list to three rows
+        Assert.Equal(new[] { "D2:E2", "D3:E3", "D4:E4" }, sheet.MergedRegions.Select(r => r.FormatAsString()).OrderBy(r => r));
         Assert.Equal("Footer", Text(sheet, 4, 0));
 
         var error = Assert.Throws<Exception>(() => export(Template(type, withConfig: false), Data(), type, true));
