@@ -526,6 +526,7 @@ namespace TALVARIO.Util
         /// <returns></returns>
         public static long SetLength(string key, int index = -1) {
           try {
+            key = MergeKey(key);
             return GetDatabase(index).SetLength(key);
           } catch (Exception) {
             return 0;
@@ -665,7 +666,7 @@ namespace TALVARIO.Util
           try {
             // For Difference, order matters: the result is the members of the first key that are
             // in none of the later keys.
-            RedisKey[] keys = keyList.Select(u => (RedisKey)u).ToArray();
+            RedisKey[] keys = keyList.Select(u => (RedisKey)MergeKey(u)).ToArray();
             var vals = GetDatabase(index).SetCombine(operation, keys);
             return vals.Select(ob => ob.ToString());
           } catch (Exception) {

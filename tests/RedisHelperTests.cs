@@ -15,9 +15,12 @@ public class RedisHelperTests : IDisposable
 {
     private readonly string prefix = "test:" + Guid.NewGuid().ToString("N") + ":";
 
+    // The key as stored: tests/appsettings.json sets the redis:key prefix "app:".
+    private string Stored => RedisHelper.prefixKey + prefix;
+
     public void Dispose()
     {
-        foreach (string key in RedisHelper.GetKeysByPttern(prefix)) RedisHelper.GetDatabase(-1).KeyDelete(key);
+        foreach (string key in RedisHelper.GetKeysByPttern(Stored)) RedisHelper.GetDatabase(-1).KeyDelete(key);
     }
 
     [Fact]
@@ -35,7 +38,7 @@ public class RedisHelperTests : IDisposable
 
         await RedisHelper.SetAsync(prefix + "ttl", new CachedUser { Name = "Lee" }, false, -1, TimeSpan.FromMinutes(5));
         await RedisHelper.SetAsync(prefix + "bytes", new CachedUser { Name = "Park" }, -1, null);
-        Assert.InRange(RedisHelper.GetDatabase(-1).KeyTimeToLive(prefix + "ttl").Value, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
+        Assert.InRange(RedisHelper.GetDatabase(-1).KeyTimeToLive(Stored + "ttl").Value, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
         Assert.Equal("Lee", (await RedisHelper.GetAsync<CachedUser>(prefix + "ttl")).Name);
         Assert.Equal("Park", RedisHelper.Get<CachedUser>(prefix + "bytes").Name);
         Assert.True(RedisHelper.Exists(prefix + "ttl") && await RedisHelper.ExistsAsync(prefix + "ttl"));
@@ -46,9 +49,9 @@ public class RedisHelperTests : IDisposable
 
         RedisHelper.Increment(prefix + "count");
         await RedisHelper.IncrAsync(prefix + "count");
-        Assert.Equal(2, (int)RedisHelper.GetDatabase(-1).StringGet(prefix + "count"));
+        Assert.Equal(2, (int)RedisHelper.GetDatabase(-1).StringGet(Stored + "count"));
         RedisHelper.Decrement(prefix + "hash", "field");
-        Assert.Equal(-1, (int)RedisHelper.GetDatabase(-1).HashGet(prefix + "hash", "field"));
+        Assert.Equal(-1, (int)RedisHelper.GetDatabase(-1).HashGet(Stored + "hash", "field"));
     }
 
     [Fact]
@@ -106,8 +109,8 @@ public class RedisHelperTests : IDisposable
         RedisHelper.Set(prefix + "k:2", 2);
         RedisHelper.Set(prefix + "other", 3);
 
-        Assert.Equal(new[] { prefix + "k:1", prefix + "k:2" }, RedisHelper.GetKeysByPttern(prefix + "k:").OrderBy(k => k));
-        Assert.Empty(RedisHelper.GetKeysByPttern(prefix + "none"));
+        Assert.Equal(new[] { Stored + "k:1", Stored + "k:2" }, RedisHelper.GetKeysByPttern(Stored + "k:").OrderBy(k => k));
+        Assert.Empty(RedisHelper.GetKeysByPttern(Stored + "none"));
     }
 
     [Fact]
@@ -121,9 +124,9 @@ public class RedisHelperTests : IDisposable
         Assert.Equal(1, RedisHelper.GetDatabase(RedisHelper.crawlerIndex).Database);
 
         ITransaction transaction = new RedisHelper().CreateTransaction();
-        Task set = transaction.StringSetAsync(prefix + "tx", "v");
+        Task set = transaction.StringSetAsync(Stored + "tx", "v");
         Assert.True(await transaction.ExecuteAsync());
         await set;
-        Assert.Equal("v", (string)RedisHelper.GetDatabase(-1).StringGet(prefix + "tx"));
+        Assert.Equal("v", (string)RedisHelper.GetDatabase(-1).StringGet(Stored + "tx"));
     }
 }
