@@ -28,9 +28,9 @@ namespace TALVARIO.Util
             foreach (PropertyInfo info in typeof(T).GetProperties())
             {
                 Type colType = info.PropertyType;
-                // Any property whose type name contains "list", in any case, is left out of both
-                // the columns and the rows.
-                if (!(colType is IEnumerable)
+                // Generic collections and dictionaries, and any property whose type name contains
+                // "list", in any case, are left out of both the columns and the rows.
+                if (!(colType.IsGenericType && typeof(IEnumerable).IsAssignableFrom(colType))
                     && !(colType is IList)
                     && !(colType.Name.ToLower().Contains("list"))
                     )
@@ -159,15 +159,16 @@ namespace TALVARIO.Util
         {
             DataTable dt = new DataTable();
             // All properties become columns, with no filtering and no date formatting.
+            // A nullable property gets a column of its underlying type, and null is stored as DBNull.
             foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(typeof(T)))
-                dt.Columns.Add(prop.Name, prop.PropertyType);
+                dt.Columns.Add(prop.Name, Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType);
 
             foreach (T item in array)
             {
                 DataRow dr = dt.NewRow();
 
                 foreach (PropertyDescriptor prop in TypeDescriptor.GetProperties(typeof(T)))
-                    dr[prop.Name] = prop.GetValue(item);
+                    dr[prop.Name] = prop.GetValue(item) ?? DBNull.Value;
 
                 dt.Rows.Add(dr);
             }

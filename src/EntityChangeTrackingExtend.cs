@@ -110,15 +110,13 @@ public static class EntityChangeTrackingExtend
                         if (oldValue.IsNullOrEmpty() && newValue.IsNullOrEmpty()) continue;
 
                         // For enums, the text shown is the member's Description attribute instead
-                        // of its name. Both sides must resolve, or the whole property is skipped
-                        // by the catch.
+                        // of its name. A null side stays null, and a member without a description
+                        // keeps its name.
                         if (ecItemAttr.SubItemType != null && ecItemAttr.SubItemType.IsEnum)
                         {
-                            oldValue = ((DescriptionAttribute)Attribute.GetCustomAttribute(
-                                ecItemAttr.SubItemType.GetField(oldV.ToString()), typeof(DescriptionAttribute))).Description;
+                            oldValue = ecItemAttr.SubItemType.GetField(oldValue ?? "")?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? oldValue;
 
-                            newValue = ((DescriptionAttribute)Attribute.GetCustomAttribute(
-                                ecItemAttr.SubItemType.GetField(newV.ToString()), typeof(DescriptionAttribute))).Description;
+                            newValue = ecItemAttr.SubItemType.GetField(newValue ?? "")?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? newValue;
                         }
 
                         string name = string.IsNullOrWhiteSpace(ecItemAttr.DisplayName)

@@ -115,7 +115,8 @@ public class RandomHandler
             int x = rnd.Next(0, iWidth);
             int y = rnd.Next(0, iHeight);
             Color dotclr = colors[rnd.Next(colors.Length)];
-            g.DrawRectangle(new Pen(dotclr), x, y, 1, 1);
+            using Pen pen = new Pen(dotclr);
+            g.DrawRectangle(pen, x, y, 1, 1);
         }
 
         for (int i = 0; i < 4; i++) //4根干扰线
@@ -125,14 +126,15 @@ public class RandomHandler
             int x2 = rnd.Next(iWidth); //终点X坐标
             int y2 = rnd.Next(iHeight); //终点Y坐标
             Color clr = colors[rnd.Next(colors.Length)]; //随机颜色
-            g.DrawLine(new Pen(clr), x1, y1, x2, y2);
+            using Pen pen = new Pen(clr);
+            g.DrawLine(pen, x1, y1, x2, y2);
         }
 
         //把文字绘制图片上
         for (int i = 0; i < chkCode.Length; i++)
         {
             string fnt = fonts[rnd.Next(fonts.Length)]; //获取随机字体
-            Font font = new Font(fnt, iFontSize); //定义字体
+            using Font font = new Font(fnt, iFontSize); //定义字体
             Color clr = colors[rnd.Next(colors.Length)]; //随机颜色
             Point dot = new Point(iCoordinateX, iCoordinateY);  //定义坐标
             float angle = rnd.Next(-iAngle, iAngle); //随机角度	
@@ -141,7 +143,8 @@ public class RandomHandler
             // the right of its anchor.
             g.TranslateTransform(dot.X, dot.Y);  //移动光标到指定位置
             g.RotateTransform(angle);
-            g.DrawString(chkCode[i].ToString(), font, new SolidBrush(clr), 5, 0, format);
+            using SolidBrush brush = new SolidBrush(clr);
+            g.DrawString(chkCode[i].ToString(), font, brush, 5, 0, format);
             g.RotateTransform(-angle);
             g.TranslateTransform(1, -dot.Y);  //移动光标到指定位置,每个字符紧凑显示
         }
@@ -214,21 +217,22 @@ public class RandomHandler
         Random random = new Random();
 
         //创建验证码image  
-        Bitmap bitmap = new Bitmap(width + 6, 38);
-        Graphics graphics = Graphics.FromImage(bitmap);
+        using Bitmap bitmap = new Bitmap(width + 6, 38);
+        using Graphics graphics = Graphics.FromImage(bitmap);
         graphics.Clear(Color.White);
 
         //绘制干扰线
         DrawLine(graphics, bitmap, random);
 
         //绘制矩形
-        graphics.DrawRectangle(new Pen(Color.LightGray, 1), 0, 0, bitmap.Width - 1, bitmap.Height - 1);
+        using (Pen border = new Pen(Color.LightGray, 1))
+            graphics.DrawRectangle(border, 0, 0, bitmap.Width - 1, bitmap.Height - 1);
 
         //在验证码图片上依次绘制验证码的每个字符  
         for (int i = 0; i < verifyCode.Length; ++i)
         {
             //对字符施行扭曲变换  
-            Matrix matrix = new Matrix();
+            using Matrix matrix = new Matrix();
             // The x shear falls between -0.25 and 0.049, and the y shear between -0.05 and 0.049.
             // The matrix is replaced for each character, so the shears do not accumulate.
             matrix.Shear(random.Next(0, 300) / 1000F - 0.25F, random.Next(0, 100) / 1000F - 0.05F);
@@ -240,13 +244,13 @@ public class RandomHandler
             // Alpha is always 255, so the gradient colours are opaque.
             var fc = Color.FromArgb(random.Next(255, 256), random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
             var fc2 = Color.FromArgb(random.Next(255, 256), random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
-            LinearGradientBrush bush = new LinearGradientBrush(new Rectangle(0, 0, bitmap.Width, bitmap.Height), fc, fc2, 1.2f, true);
+            using LinearGradientBrush bush = new LinearGradientBrush(new Rectangle(0, 0, bitmap.Width, bitmap.Height), fc, fc2, 1.2f, true);
 
             // Characters step 21 pixels apart with up to 2 pixels of jitter, which fits within the
             // 22-per-character width.
             Point point = new Point(i * 21 + 1 + random.Next(3), 1 + random.Next(13));
 
-            Font font = new Font(Fonts[random.Next(Fonts.Length - 1)], random.Next(14, 18), FontStyle.Bold);
+            using Font font = new Font(Fonts[random.Next(Fonts.Length)], random.Next(14, 18), FontStyle.Bold);
 
             graphics.DrawString(word, font, bush, point);
         }
@@ -278,7 +282,8 @@ public class RandomHandler
             int y1 = ran.Next(img.Height);
             int x2 = ran.Next(img.Width);
             int y2 = ran.Next(img.Height);
-            gfc.DrawLine(new Pen(clr), x1, y1, x2, y2);
+            using Pen pen = new Pen(clr);
+            gfc.DrawLine(pen, x1, y1, x2, y2);
         }
     }
 

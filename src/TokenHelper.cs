@@ -8,7 +8,10 @@ namespace TALVARIO.Util
     /// </summary>
     public static class TokenHelper
     {
-        private const string DefaultSecret = "CHANGE_ME_SECRET";
+        /// <summary>
+        /// The secret used when none is passed comes from the "token:secret" setting, not from source.
+        /// </summary>
+        private static string DefaultSecret => AppSettingsConfig.GetConfigValue("token:secret") ?? throw new InvalidOperationException("token:secret is not set");
         private const string Delimiter = "|";
 
         public static string Encode(Guid? userGuid, DateTime expire, string random = null, string secret = null)

@@ -33,7 +33,8 @@ public class CopyTarget
 public enum OrderState
 {
     [Description("新建")] New,
-    [Description("已发货")] Shipped
+    [Description("已发货")] Shipped,
+    Closed
 }
 
 public class TrackedAddress
@@ -54,6 +55,7 @@ public class TrackedOrder
     [EntityChangeTrackingItem("单号")] public string No { get; set; }
     [EntityChangeTrackingItem("备注", ignore: true)] public string Remark { get; set; }
     [EntityChangeTrackingItem("状态", EnumSubItemSort.GeneralProperty, typeof(OrderState))] public OrderState State { get; set; }
+    [EntityChangeTrackingItem("结果", EnumSubItemSort.GeneralProperty, typeof(OrderState))] public OrderState? Outcome { get; set; }
     [EntityChangeTrackingItem("地址", EnumSubItemSort.Subclass, typeof(TrackedAddress))] public TrackedAddress Address { get; set; }
     [EntityChangeTrackingItem("明细", EnumSubItemSort.SubclassSet, typeof(TrackedLine))] public List<TrackedLine> Lines { get; set; }
 }
@@ -65,6 +67,7 @@ public class TableItem
     public DateTime? Shipped { get; set; }
     public int? Count { get; set; }
     public List<string> Tags { get; set; }
+    public Dictionary<string, int> Scores { get; set; }
 }
 
 public class TableEntity
@@ -103,6 +106,10 @@ public class CoreTests
         Assert.Equal(expire, decoded.Item2);
         Assert.Equal("r-1", decoded.Item3);
         Assert.Equal("", TokenHelper.Decode(TokenHelper.Encode(user, expire)).Item3);
+        string fixedKey = TokenHelper.Encode(user, expire, null, "CHANGE_ME_SECRET");
+        Tuple<string, DateTime, string> forged = null;
+        Record.Exception(() => forged = TokenHelper.Decode(fixedKey));
+        Assert.True(forged == null || forged.Item1 != user.ToString());
 
         Tuple<string, DateTime, string> other = null;
         Record.Exception(() => other = TokenHelper.Decode(token, "secret-2"));
@@ -146,7 +153,7 @@ public class CoreTests
         };
         var after = new TrackedOrder
         {
-            No = "2", Remark = "r2", State = OrderState.Shipped, Address = new TrackedAddress { City = "Seoul" },
+            No = "2", Remark = "r2", State = OrderState.Shipped, Outcome = OrderState.Closed, Address = new TrackedAddress { City = "Seoul" },
             Lines = new List<TrackedLine> { new TrackedLine { Sku = "x", Qty = 5 }, new TrackedLine { Sku = "z", Qty = 3 } }
         };
 
@@ -155,7 +162,7 @@ public class CoreTests
         string Show(LogData log) => log.ItemName + " " + log.OperatName + ": " + string.Join(", ", log.Logs.Select(i => $"{i.ItemName} {i.OldValue}>{i.NewValue}"));
         Assert.Equal(new[]
         {
-            "订单 更新: 单号 1>2, 状态 新建>已发货",
+            "订单 更新: 单号 1>2, 状态 新建>已发货, 结果 >Closed",
             "地址 添加: 城市 >Seoul",
             "明细 更新: 数量 1>5",
             "明细 删除: SKU y>, 数量 2>0",
@@ -167,7 +174,7 @@ public class CoreTests
     [Fact]
     public void ObjListToDataTaleFormatsDatesAndLeavesOutLists()
     {
-        var items = new List<TableItem> { new TableItem { Name = "a", Date = new DateTime(2024, 3, 5, 10, 0, 0), Count = null } };
+        var items = new List<TableItem> { new TableItem { Name = "a", Date = new DateTime(2024, 3, 5, 10, 0, 0), Count = null, Scores = new Dictionary<string, int>() } };
 
         DataTable dt = DataTableHandler.ObjListToDataTale(items);
 
@@ -179,6 +186,8 @@ public class CoreTests
 
         DataTable copy = new[] { new Person { Name = "p" } }.CopyToDataTable();
         Assert.Equal("p", copy.Rows[0]["Name"]);
+        DataTable nullable = new[] { new TableEntity { Number = 4 }, new TableEntity() }.CopyToDataTable();
+        Assert.Equal((typeof(int), 4, DBNull.Value), (nullable.Columns["Number"].DataType, nullable.Rows[0]["Number"], nullable.Rows[1]["Number"]));
     }
 
     [Fact]
