@@ -4,6 +4,8 @@ using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
+using NPOI.SS.Formula;
+using NPOI.SS.Formula.PTG;
 using System.Data;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,7 +78,8 @@ namespace TALVARIO.Util {
                 if (row != null) {
                     for (int colIndex = 0; colIndex < sheetConfig.GetRow(rowIndex).LastCellNum; colIndex++) {
                         ICell cell = sheetConfig.GetRow(rowIndex).GetCell(colIndex);
-                        if (cell != null) {
+                        // Directives are text, so cells of other types are passed over.
+                        if (cell != null && cell.CellType == CellType.String) {
 
                             //变量定义
                             if (cell.StringCellValue.IndexOf("#var") != -1) {
@@ -364,18 +367,20 @@ namespace TALVARIO.Util {
                                     try {
                                         // Deletes the template row by shifting the rows below it
                                         // up by one. rowcnt-- then re-reads the same index, which
-                                        // now holds the next row. NPOI's ShiftRows drops the merged
-                                        // regions of the rows it moves, so those are moved here.
-                                        List<int> below = Enumerable.Range(0, sheetContent.NumMergedRegions).Where(m => sheetContent.GetMergedRegion(m).FirstRow > rowcnt).ToList();
+                                        // now holds the next row; a failed shift moves on instead.
+                                        // NPOI's ShiftRows drops the merged regions of the rows it
+                                        // moves and of the deleted row, so the regions below it are
+                                        // moved here and those reaching over it lose that row.
+                                        List<int> below = Enumerable.Range(0, sheetContent.NumMergedRegions).Where(m => sheetContent.GetMergedRegion(m).LastRow > rowcnt).ToList();
                                         List<NPOI.SS.Util.CellRangeAddress> moved = below.Select(sheetContent.GetMergedRegion).ToList();
                                         sheetContent.RemoveMergedRegions(below);
                                         sheetContent.ShiftRows(rowcnt + 1, sheetContent.LastRowNum, -1, true, false);
-                                        foreach (NPOI.SS.Util.CellRangeAddress range in moved) sheetContent.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow - 1, range.LastRow - 1, range.FirstColumn, range.LastColumn));
+                                        foreach (NPOI.SS.Util.CellRangeAddress range in moved) sheetContent.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow > rowcnt ? range.FirstRow - 1 : range.FirstRow, range.LastRow - 1, range.FirstColumn, range.LastColumn));
+                                        rowcnt--;
                                     } catch (Exception ex) {
                                         string msg = ex.Message;
                                     }
 
-                                    rowcnt--;
 
                                     // One "{!" cell is enough to drop the whole row, so the
                                     // remaining cells are not checked.
@@ -403,11 +408,11 @@ namespace TALVARIO.Util {
             sheetContent.ForceFormulaRecalculation = true;
 
 
-            workbook.SetSheetName(0, "Sheet1");
-            // Index 0 is never removed: that sheet is renamed "Sheet1" just above.
-            if (workbook.GetSheetIndex("Config") > 0)
+            workbook.SetSheetName(workbook.GetSheetIndex(sheetContent), "Sheet1");
+            // The Content sheet is renamed "Sheet1" just above, so it is never removed here.
+            if (workbook.GetSheetIndex("Config") >= 0)
                 workbook.RemoveSheetAt(workbook.GetSheetIndex("Config"));
-            if (workbook.GetSheetIndex("标签对照表") > 0)
+            if (workbook.GetSheetIndex("标签对照表") >= 0)
                 workbook.RemoveSheetAt(workbook.GetSheetIndex("标签对照表"));
 
             foreach (DictionaryEntry de in htFixUnlock) {
@@ -442,7 +447,7 @@ namespace TALVARIO.Util {
         public static IWorkbook ExprotExcel(DataSet sourceData, string filePath) {
             IWorkbook hssfworkbook = null;
             //循环保存用FileMode.Append方式
-            FileStream templateFile = new FileStream(filePath, FileMode.Open);
+            FileStream templateFile = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             // A single Read call is relied on to fill the whole buffer with the template.
             byte[] templateFileBuffer = new byte[templateFile.Length];
             templateFile.Read(templateFileBuffer, 0, templateFileBuffer.Length);
@@ -451,7 +456,7 @@ namespace TALVARIO.Util {
             templateFile.Dispose();
 
             // The extension without its dot selects the format, for example "xlsx" from "a.xlsx".
-            string excelType = Path.GetExtension(filePath)?.Substring(1);
+            string excelType = Path.GetExtension(filePath)?.TrimStart('.');
             hssfworkbook = ExcelHandler.Export(templateFileBuffer, sourceData, excelType);
             return hssfworkbook;
         }
@@ -534,6 +539,17 @@ namespace TALVARIO.Util {
                 if (insertRows % fixlines != 0) insertRows += fixlines - (insertRows % fixlines); //补足为FIXLINES的倍数
             }
 
+            // Cells queued for unlocking below the template row end up insertRows - 1 rows lower,
+            // once the rows are inserted here and the template row is deleted.
+            foreach (string key in unlockcells.Keys.Cast<string>().ToList()) {
+                string[] loc = key.Split(',');
+                if (Convert.ToInt32(loc[0]) > starRow) {
+                    object style = unlockcells[key];
+                    unlockcells.Remove(key);
+                    unlockcells.Add((Convert.ToInt32(loc[0]) + insertRows - 1) + "," + loc[1] + "," + loc[2], style);
+                }
+            }
+
             // When the template row is the last row, an empty row one unit high is created below
             // it, so the ShiftRows call below has a range to move.
             if (starRow >= sheet.LastRowNum) {
@@ -549,10 +565,9 @@ namespace TALVARIO.Util {
                 IRow dstRow = sheet.CreateRow(starRow + i + 1);
                 dstRow.Height = srcRow.Height;
 
-                // Every column of the template row must have a cell, because cell.CellStyle is
-                // read without a null check.
+                // A column of the template row without a cell is copied as a blank cell.
                 for (int j = srcRow.FirstCellNum; j < srcRow.LastCellNum; j++) {
-                    ICell cell = srcRow.GetCell(j);
+                    ICell cell = srcRow.GetCell(j, MissingCellPolicy.CREATE_NULL_AS_BLANK);
                     ICell diestCell = dstRow.CreateCell(j);
                     diestCell.CellStyle = cell.CellStyle;
 
@@ -635,12 +650,27 @@ namespace TALVARIO.Util {
                         }
 
 
+                    } else if (cell.CellType == CellType.Formula) {
+                        CopyFormula(cell, diestCell, i + 1);
                     } else {
                         diestCell.SetCellValue(value);
                     }
 
                 }
             }
+        }
+
+        /// <summary>
+        /// Copies a template cell's formula to the cell rowsDown rows below it, moving its relative
+        /// references by the same number of rows.
+        /// </summary>
+        internal static void CopyFormula(ICell from, ICell to, int rowsDown) {
+            IWorkbook workbook = from.Sheet.Workbook;
+            IFormulaParsingWorkbook parsing = workbook is HSSFWorkbook hssf ? HSSFEvaluationWorkbook.Create(hssf) : XSSFEvaluationWorkbook.Create((XSSFWorkbook)workbook);
+            int sheetIndex = workbook.GetSheetIndex(from.Sheet);
+            Ptg[] ptgs = FormulaParser.Parse(from.CellFormula, parsing, FormulaType.Cell, sheetIndex);
+            FormulaShifter.CreateForRowCopy(sheetIndex, from.Sheet.SheetName, from.RowIndex, from.RowIndex, rowsDown, workbook.SpreadsheetVersion).AdjustFormula(ptgs, sheetIndex);
+            to.SetCellFormula(FormulaRenderer.ToFormulaString((IFormulaRenderingWorkbook)parsing, ptgs));
         }
 
         /// <summary>
@@ -682,10 +712,13 @@ namespace TALVARIO.Util {
             // Only the region's first column adds it, so each new row gets it once.
             if (isByRowMerged && colIndex == range.FirstColumn) {
                 if (range.FirstRow != range.LastRow) {
-                    // The template cell is part of a merge spanning several rows. A region is
-                    // added from FirstRow - addRows + 1 to LastRow. With a range of rows 3..5 and
-                    // addRows 4, that gives rows 0..5.
-                    sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow - addRows + 1, range.LastRow, range.FirstColumn, range.LastColumn));
+                    // The template cell is part of a merge spanning several rows. On the first new
+                    // row the region is stretched down over the addRows new rows: rows 3..5 with
+                    // addRows 4 give rows 3..9, and rows 3..8 once the template row is deleted.
+                    if (currRows == rowIndex + 1) {
+                        sheet.RemoveMergedRegion(sheet.MergedRegions.FindIndex(r => r.FormatAsString() == range.FormatAsString()));
+                        sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow, range.LastRow + addRows, range.FirstColumn, range.LastColumn));
+                    }
                 } else {
                     // The template cell is part of a merge within a single row. The same column
                     // span is merged on the newly created row currRows.
@@ -804,11 +837,11 @@ namespace TALVARIO.Util {
         public static string ReplaceHtmlTag(string html, int length = 0) {
             string strText = "";
             if (!string.IsNullOrEmpty(html)) {
-                // Paragraph ends and "<br .../>" become line breaks before the generic tag strip
-                // on the next lines. Otherwise they would be removed with no break. "<br>" and
-                // "<br/>" have no characters between br and the slash, so they are simply removed.
+                // Paragraph ends and "<br>" tags, with or without attributes and slash, become line
+                // breaks before the generic tag strip on the next lines. Otherwise they would be
+                // removed with no break.
                 strText = System.Text.RegularExpressions.Regex.Replace(html, "</p>", "\n");
-                strText = System.Text.RegularExpressions.Regex.Replace(strText, "<br[^>]+/>", "\n");
+                strText = System.Text.RegularExpressions.Regex.Replace(strText, "<br[^>]*>", "\n");
                 strText = System.Text.RegularExpressions.Regex.Replace(strText, "<[^>]+>", "");
                 // Entities such as "&nbsp;" are removed, not decoded.
                 strText = System.Text.RegularExpressions.Regex.Replace(strText, "&[^;]+;", "");

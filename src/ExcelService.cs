@@ -98,11 +98,10 @@ namespace TALVARIO.Util
                     for (int j = 0; j < sheetConfig.GetRow(i).LastCellNum; j++)
                     {
                         ICell cell = sheetConfig.GetRow(i).GetCell(j);
-                        if (cell != null)
+                        if (cell != null && cell.CellType == CellType.String)
                         {
-                            // A cell that holds a number makes StringCellValue throw, so Config
-                            // cells must hold text. After one directive on a row, break skips the
-                            // rest of that row.
+                            // Directives are text, so cells of other types are passed over. After
+                            // one directive on a row, break skips the rest of that row.
                             if (cell.StringCellValue.IndexOf("#var") != -1)
                             {
                                 string vartemp = cell.StringCellValue.Replace("#var", "").Trim();
@@ -452,20 +451,21 @@ namespace TALVARIO.Util
                                     try
                                     {
                                         // NPOI's ShiftRows drops the merged regions of the rows it
-                                        // moves, so those below the deleted row are moved here.
-                                        List<int> below = Enumerable.Range(0, sheet.NumMergedRegions).Where(m => sheet.GetMergedRegion(m).FirstRow > i).ToList();
+                                        // moves and of the deleted row, so those below it are moved
+                                        // here and those reaching over it lose that row.
+                                        List<int> below = Enumerable.Range(0, sheet.NumMergedRegions).Where(m => sheet.GetMergedRegion(m).LastRow > i).ToList();
                                         List<CellRangeAddress> moved = below.Select(sheet.GetMergedRegion).ToList();
                                         sheet.RemoveMergedRegions(below);
                                         sheet.ShiftRows(i + 1, sheet.LastRowNum, -1, true, false);
-                                        foreach (CellRangeAddress range in moved) sheet.AddMergedRegion(new CellRangeAddress(range.FirstRow - 1, range.LastRow - 1, range.FirstColumn, range.LastColumn));
+                                        foreach (CellRangeAddress range in moved) sheet.AddMergedRegion(new CellRangeAddress(range.FirstRow > i ? range.FirstRow - 1 : range.FirstRow, range.LastRow - 1, range.FirstColumn, range.LastColumn));
+                                        // Stays on the same index after the shift so the row that
+                                        // moved up into it is checked too. A failed shift moves on.
+                                        i--;
                                     }
                                     catch (Exception ex)
                                     {
                                         string s = ex.Message;
                                     }
-                                    // Stays on the same index after the shift so the row that
-                                    // moved up into it is checked too.
-                                    i--;
                                     break;
                                 }
 
@@ -484,13 +484,13 @@ namespace TALVARIO.Util
 
             sheet.ForceFormulaRecalculation = true;
 
-            // Content is assumed to be sheet 0. The rename happens before Config is removed, so
-            // indices do not move under it.
-            hssfworkbook.SetSheetName(0, "Sheet1");
+            // The Content sheet is renamed before Config is removed, so indices do not move under
+            // it.
+            hssfworkbook.SetSheetName(hssfworkbook.GetSheetIndex(sheet), "Sheet1");
             //Config工作表一定要删除否则模板二次使用会出错
-            if (hssfworkbook.GetSheetIndex("Config") > 0)
+            if (hssfworkbook.GetSheetIndex("Config") >= 0)
                 hssfworkbook.RemoveSheetAt(hssfworkbook.GetSheetIndex("Config"));
-            if (hssfworkbook.GetSheetIndex("标签对照表") > 0)
+            if (hssfworkbook.GetSheetIndex("标签对照表") >= 0)
                 hssfworkbook.RemoveSheetAt(hssfworkbook.GetSheetIndex("标签对照表"));
 
             /// 设置工作簿全体cell格式，并解锁特定的单元格
@@ -510,8 +510,8 @@ namespace TALVARIO.Util
                 string[] pos = cellinfo.Key.ToString().Split(',');
                 int rowindex = Convert.ToInt32(pos[0]);
                 int cellindex = Convert.ToInt32(pos[1]);
-                // Row and column come from the template pass. Rows shifted by a later insertRow
-                // can make this point at a different cell.
+                // Row and column come from the template pass; insertRow moves the rows of cells
+                // below a template row to where they end up.
                 sheet.GetRow(rowindex).GetCell(cellindex).CellStyle = cellStyle;
             }
 
@@ -530,12 +530,12 @@ namespace TALVARIO.Util
         public static IWorkbook ExprotExcel(DataSet sourceData, string filePath)
         {
             IWorkbook hssfworkbook = null;
-            FileStream file = new FileStream(filePath, FileMode.Open);
+            FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             byte[] fileByte = new byte[file.Length];
             file.Read(fileByte, 0, fileByte.Length);
             file.Close();
             file.Dispose();
-            string excelType = System.IO.Path.GetExtension(filePath)?.Substring(1);
+            string excelType = System.IO.Path.GetExtension(filePath)?.TrimStart('.');
             hssfworkbook = Export(fileByte, sourceData, excelType);
             return hssfworkbook;
         }
@@ -630,6 +630,18 @@ namespace TALVARIO.Util
             {
                 if (rowlines % fixlines != 0) rowlines += fixlines - rowlines % fixlines; //采用既定行数插值
             }
+            // Cells queued for unlocking below the template row end up rowlines - 1 rows lower,
+            // once the rows are inserted here and the template row is deleted.
+            foreach (string key in unlockcells.Keys.Cast<string>().ToList())
+            {
+                string[] pos = key.Split(',');
+                if (Convert.ToInt32(pos[0]) > starRow)
+                {
+                    object style = unlockcells[key];
+                    unlockcells.Remove(key);
+                    unlockcells.Add((Convert.ToInt32(pos[0]) + rowlines - 1) + "," + pos[1] + "," + pos[2], style);
+                }
+            }
             // ShiftRows needs rows below the template, so a 1-height filler row is added when the
             // template is the last row.
             if (starRow >= sheet.LastRowNum) //如果当前行号和最后的行号比较，小于代表后面的行数不止一行
@@ -645,11 +657,11 @@ namespace TALVARIO.Util
                 IRow row = sheet.CreateRow(starRow + i + 1);
                 row.Height = utilrow.Height;
                 // Copies every cell from the first to the last physical cell. A gap in the
-                // template row (GetCell null) throws on cell.CellStyle.
+                // template row is copied as a blank cell.
                 int firstindex = utilrow.FirstCellNum;
                 while (firstindex < utilrow.LastCellNum)
                 {
-                    ICell cell = utilrow.GetCell(firstindex);
+                    ICell cell = utilrow.GetCell(firstindex, MissingCellPolicy.CREATE_NULL_AS_BLANK);
                     ICell celltest = row.CreateCell(firstindex);
                     celltest.CellStyle = cell.CellStyle;
                     celltest.SetCellType(cell.CellType);
@@ -758,6 +770,8 @@ namespace TALVARIO.Util
                             }
                         }
                     }
+                    else if (cell.CellType == CellType.Formula)
+                        ExcelHandler.CopyFormula(cell, celltest, i + 1);
                     else
                         celltest.SetCellValue(cellstring);
                     firstindex++;
@@ -812,13 +826,17 @@ namespace TALVARIO.Util
             // Only the region's first column adds it, so each new row gets it once.
             if (isByRowMerged && colIndex == range.FirstColumn)
             {
-                // A region spanning several rows is stretched upward to start addRows - 1 rows
-                // above its first row. A single-row region is copied onto the new row currRows.
+                // A region spanning several rows is stretched down over the addRows new rows, once,
+                // on the first new row. A single-row region is copied onto the new row currRows.
                 if (range.FirstRow != range.LastRow)
                 {
                     //以原始被合并单元格的起始行,列,结束行,列 创建一个立方体 (注意：新创建的立方体是不受旧位置移动而发生位置变化的),
                     ///// 从而达到合并的目的
-                    sheet.AddMergedRegion(new CellRangeAddress(range.FirstRow - addRows + 1, range.LastRow, range.FirstColumn, range.LastColumn));
+                    if (currRows == rowIndex + 1)
+                    {
+                        sheet.RemoveMergedRegion(sheet.MergedRegions.FindIndex(r => r.FormatAsString() == range.FormatAsString()));
+                        sheet.AddMergedRegion(new CellRangeAddress(range.FirstRow, range.LastRow + addRows, range.FirstColumn, range.LastColumn));
+                    }
                 }
                 else
                 {
@@ -878,11 +896,11 @@ namespace TALVARIO.Util
             ISheet sheet = null;
             DataSet ds = sourceData;
             DataTable dt = new DataTable("List$");
-            using (FileStream file = new FileStream(filePath, FileMode.Open))
+            using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 byte[] fileByte = new byte[file.Length];
                 file.Read(fileByte, 0, fileByte.Length);
-                string excelType = System.IO.Path.GetExtension(filePath)?.Substring(1);
+                string excelType = System.IO.Path.GetExtension(filePath)?.TrimStart('.');
                 if (excelType.ToLower() == "xlsx")
                 {
                     hssfworkbook = new XSSFWorkbook(new MemoryStream(fileByte));
@@ -893,9 +911,9 @@ namespace TALVARIO.Util
                 }
                 sheet = hssfworkbook.GetSheetAt(0);
                 IRow headerRow = sheet.GetRow(0);
-                // PhysicalNumberOfCells counts cells that are not empty, so a header with gaps
-                // gives fewer columns than its last index.
-                int cellCount = headerRow.PhysicalNumberOfCells;
+                // LastCellNum is one past the header's last cell, so a header with gaps keeps its
+                // trailing columns.
+                int cellCount = headerRow.LastCellNum;
                 int rowCount = sheet.LastRowNum;
                 for (int rowNumber = sheet.FirstRowNum; rowNumber <= sheet.LastRowNum; rowNumber++)
                 {
@@ -922,10 +940,9 @@ namespace TALVARIO.Util
                                         dt.Rows[dt.Rows.Count - 1][columnIndex] = cell.BooleanCellValue;
                                         break;
                                     case CellType.Numeric:
-                                        // Any numeric cell with a non-General format is read as a
-                                        // date, so percentages or currency formats are turned into
-                                        // dates as well.
-                                        if (cell.CellStyle.DataFormat != 0)
+                                        // Only a numeric cell with a date format is read as a date;
+                                        // percentages or currency formats stay numbers.
+                                        if (DateUtil.IsCellDateFormatted(cell))
                                         {
                                             var val = cell.DateCellValue.ToString();
                                             if (val != string.Empty)
@@ -1012,9 +1029,8 @@ namespace TALVARIO.Util
             if (!string.IsNullOrEmpty(html))
             {
                 strText = System.Text.RegularExpressions.Regex.Replace(html, "</p>", "\n");
-                // "<br>" and "<br/>" do not match because [^>]+ needs at least one character. They
-                // are removed without a newline by the next step.
-                strText = System.Text.RegularExpressions.Regex.Replace(strText, "<br[^>]+/>", "\n");
+                // "<br>" tags, with or without attributes and slash, become line breaks.
+                strText = System.Text.RegularExpressions.Regex.Replace(strText, "<br[^>]*>", "\n");
                 strText = System.Text.RegularExpressions.Regex.Replace(strText, "<[^>]+>", "");
                 strText = System.Text.RegularExpressions.Regex.Replace(strText, "&[^;]+;", "");
             }

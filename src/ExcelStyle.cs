@@ -150,15 +150,15 @@ namespace TALVARIO.Util
                     // 如果单元格不存在，创建空单元格
                     if (cell == null)
                     {
-                        // Cells that are missing are appended at the end of the row, so the cells
-                        // in the row can end up out of column order.
+                        // Cells that are missing go before the first cell of a later column, so the
+                        // cells in the row stay in column order.
                         cell = new Cell()
                         {
                             CellReference = cellRef,
                             DataType = CellValues.String,
                             CellValue = new CellValue("")
                         };
-                        row.Append(cell);
+                        row.InsertBefore(cell, row.Elements<Cell>().FirstOrDefault(c => c.CellReference != null && ExcelUtil.GetColumnIndex(c.CellReference.Value.TrimEnd("0123456789".ToCharArray())) >= colIndex));
                     }
 
                     // 应用样式到单元格

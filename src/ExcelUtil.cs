@@ -110,14 +110,9 @@ namespace TALVARIO.Util
             if (mergeCells == null)
             {
                 mergeCells = new MergeCells();
-                // The spreadsheet schema orders mergeCells after sheetData, so the new element is
-                // inserted right after SheetData. It is appended to the end only when there is no
-                // SheetData.
-                var sheetData = worksheet.GetFirstChild<SheetData>();
-                if (sheetData != null)
-                    worksheet.InsertAfter(mergeCells, sheetData);
-                else
-                    worksheet.Append(mergeCells);
+                // The spreadsheet schema orders mergeCells after sheetData and elements such as
+                // sheetProtection and autoFilter, so AddChild puts it where the schema wants it.
+                worksheet.AddChild(mergeCells);
             }
 
             mergeCells.Append(new MergeCell { Reference = reference });
@@ -133,7 +128,8 @@ namespace TALVARIO.Util
         /// <param name="references">合并引用字符串列表</param>
         public static void AddMergeCells(Worksheet worksheet, IEnumerable<string> references)
         {
-            if (worksheet == null || references == null)
+            // With no reference to add, no empty MergeCells element is written.
+            if (worksheet == null || references == null || !references.Any(reference => !string.IsNullOrEmpty(reference)))
                 return;
 
             // Creates or locates the MergeCells element in the same way as AddMergeCell.
@@ -141,11 +137,7 @@ namespace TALVARIO.Util
             if (mergeCells == null)
             {
                 mergeCells = new MergeCells();
-                var sheetData = worksheet.GetFirstChild<SheetData>();
-                if (sheetData != null)
-                    worksheet.InsertAfter(mergeCells, sheetData);
-                else
-                    worksheet.Append(mergeCells);
+                worksheet.AddChild(mergeCells);
             }
 
             foreach (var reference in references)
@@ -157,7 +149,7 @@ namespace TALVARIO.Util
                 }
             }
 
-            // Set once after the loop. It is written even when no reference was added.
+            // Set once after the loop.
             mergeCells.Count = (uint)mergeCells.ChildElements.Count;
         }
 
@@ -183,6 +175,8 @@ namespace TALVARIO.Util
             var rows = sheetData.Elements<Row>().ToList();
             if (rows.Count == 0)
                 return mergedRanges;
+            // The last run ends at the last row present, not past it.
+            endRow = System.Math.Min(endRow, rows.Count - 1);
 
             string? prevContent = null;
             int mergeStartRow = startRow;

@@ -44,17 +44,19 @@ public class ExcelTests
     private static void Row(ISheet sheet, int index, params string[] values)
     {
         IRow row = sheet.CreateRow(index);
-        for (int i = 0; i < values.Length; i++) row.CreateCell(i).SetCellValue(values[i]);
+        for (int i = 0; i < values.Length; i++) if (values[i] != null) row.CreateCell(i).SetCellValue(values[i]);
     }
 
     private static byte[] Template(string type, bool withConfig = true)
     {
         IWorkbook book = NewWorkbook(type);
         ISheet content = book.CreateSheet("Content");
-        Row(content, 0, "{$h.Title}", "{$h.Total}", "Total {$h.Total} of {$h.Title}", "{$h.Logo}", "{$h.Title} note {$h.Note:unlock}");
-        Row(content, 1, "{!row.Item}", "{!row.Qty}", "#{!row.Item}-{!row.Qty:unlock}", "", "");
+        Row(content, 0, "{$h.Title}", "{$h.Total}", "Total {$h.Total} of {$h.Title}", "{$h.Logo}", "{$h.Title} note {$h.Note:unlock}", "", "Side");
+        Row(content, 1, "{!row.Item}", "{!row.Qty}", "#{!row.Item}-{!row.Qty:unlock}", null, "", "", "");
+        content.GetRow(1).GetCell(5).SetCellFormula("B2*2");
         content.AddMergedRegion(new CellRangeAddress(1, 1, 3, 4));
-        Row(content, 2, "Footer");
+        content.AddMergedRegion(new CellRangeAddress(0, 1, 6, 6));
+        Row(content, 2, "Footer {$h.Note:unlock}");
         if (withConfig)
         {
             ISheet config = book.CreateSheet("Config");
@@ -108,9 +110,12 @@ public class ExcelTests
 
         Assert.Equal(("Pen", 3.0, "#Pen-3"), (Text(sheet, 1, 0), sheet.GetRow(1).GetCell(1).NumericCellValue, Text(sheet, 1, 2)));
         Assert.Equal(("Ink", "5", "#Ink-5"), (Text(sheet, 2, 0), Text(sheet, 2, 1), Text(sheet, 2, 2)));
+        Assert.Equal(("B2*2", "B3*2"), (sheet.GetRow(1).GetCell(5).CellFormula, sheet.GetRow(2).GetCell(5).CellFormula));
         Assert.Equal("", Text(sheet, 3, 0)); // fixLines pads the list to three rows
-        Assert.Equal(new[] { "D2:E2", "D3:E3", "D4:E4" }, sheet.MergedRegions.Select(r => r.FormatAsString()).OrderBy(r => r));
-        Assert.Equal("Footer", Text(sheet, 4, 0));
+        Assert.Equal(new[] { "D2:E2", "D3:E3", "D4:E4", "G1:G4" }, sheet.MergedRegions.Select(r => r.FormatAsString()).OrderBy(r => r));
+        Assert.Equal("Footer n", Text(sheet, 4, 0));
+        Assert.False(sheet.GetRow(4).GetCell(0).CellStyle.IsLocked);
+        Assert.True(sheet.GetRow(2).GetCell(0).CellStyle.IsLocked);
 
         var error = Assert.Throws<Exception>(() => export(Template(type, withConfig: false), Data(), type, true));
         Assert.Equal("模板异常，请检查模板里是否有Config工作表！", error.Message);
@@ -138,13 +143,36 @@ public class ExcelTests
     }
 
     [Fact]
+    public void CleanupMovesOnPastARowItCannotDelete()
+    {
+        foreach (ExportCall export in new ExportCall[] { (t, d, x, edit) => ExcelHandler.Export(t, d, x, edit), (t, d, x, edit) => ExcelService.Export(t, d, x, edit) })
+        {
+            IWorkbook book = NewWorkbook("xls");
+            ISheet content = book.CreateSheet("Content");
+            Row(content, 0, "{!note");
+            Row(content, 1, "1");
+            Row(content, 2, "2");
+            content.SetArrayFormula("A2:A3*2", new CellRangeAddress(1, 2, 1, 1));
+            book.CreateSheet("Config");
+
+            // The array formula makes the shift that would delete row 0 fail.
+            var run = Task.Run(() => export(Bytes(book), new DataSet(), "xls", true));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal("{!note", Text(run.Result.GetSheetAt(0), 0, 0));
+        }
+    }
+
+    [Fact]
     public void ParseExcelToDataSetAddsTheListTable()
     {
         IWorkbook book = NewWorkbook("xlsx");
         ISheet sheet = book.CreateSheet("Data");
-        Row(sheet, 0, "Name", "Qty");
+        Row(sheet, 0, "Name", "Qty", "Rate");
         Row(sheet, 1, "a");
         sheet.GetRow(1).CreateCell(1).SetCellValue(3);
+        sheet.GetRow(1).CreateCell(2).SetCellValue(0.25);
+        sheet.GetRow(1).GetCell(2).CellStyle = book.CreateCellStyle();
+        sheet.GetRow(1).GetCell(2).CellStyle.DataFormat = book.CreateDataFormat().GetFormat("0%");
         Row(sheet, 2, "b");
         sheet.GetRow(2).CreateCell(1).SetCellValue(true);
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
@@ -157,8 +185,8 @@ public class ExcelTests
 
         Assert.Equal(new[] { "Given", "List$" }, ds.Tables.Cast<DataTable>().Select(t => t.TableName));
         DataTable list = ds.Tables["List$"];
-        Assert.Equal(2, list.Columns.Count);
-        Assert.Equal(("a", "3"), (list.Rows[0][0], list.Rows[0][1]));
+        Assert.Equal(3, list.Columns.Count);
+        Assert.Equal(("a", "3", "0.25"), (list.Rows[0][0], list.Rows[0][1], list.Rows[0][2]));
         Assert.Equal(("b", "True"), (list.Rows[1][0], list.Rows[1][1]));
     }
 

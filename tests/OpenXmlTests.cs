@@ -25,20 +25,22 @@ public class OpenXmlTests
     public void MergesGoAfterSheetDataAndCanBeCleared()
     {
         var values = new[] { "a", "a", "a", "b", "c", "c" };
-        var worksheet = new Worksheet(new SheetData(values.Select((v, i) => NewRow((uint)i + 1, v))), new PageMargins());
+        var worksheet = new Worksheet(new SheetData(values.Select((v, i) => NewRow((uint)i + 1, v))), new SheetProtection(), new AutoFilter(), new PageMargins());
 
-        Assert.Equal(new[] { "A1:A3", "A5:A6" }, ExcelUtil.MergeSameContentCells(worksheet, 0, 0, 5));
+        ExcelUtil.AddMergeCells(worksheet, new string[] { null });
+        Assert.Null(worksheet.GetFirstChild<MergeCells>());
+        Assert.Equal(new[] { "A1:A3", "A5:A6" }, ExcelUtil.MergeSameContentCells(worksheet, 0, 0, 9));
         ExcelUtil.AddMergeCell(worksheet, "B1:C1");
         ExcelUtil.AddMergeCells(worksheet, new[] { "D1:E1", null });
 
-        Assert.IsType<MergeCells>(worksheet.GetFirstChild<SheetData>().NextSibling());
+        Assert.IsType<MergeCells>(worksheet.GetFirstChild<AutoFilter>().NextSibling());
         Assert.Equal(4u, worksheet.GetFirstChild<MergeCells>().Count.Value);
         Assert.Equal(new[] { "A1:A3", "A5:A6", "B1:C1", "D1:E1" }, ExcelUtil.GetMergeCellReferences(worksheet));
 
         ExcelUtil.ClearMergeCells(worksheet);
         Assert.Empty(ExcelUtil.GetMergeCellReferences(worksheet));
         ExcelUtil.AddMergeCell(worksheet, "A1:B1");
-        Assert.IsType<MergeCells>(worksheet.GetFirstChild<SheetData>().NextSibling());
+        Assert.IsType<MergeCells>(worksheet.GetFirstChild<AutoFilter>().NextSibling());
     }
 
     [Fact]
@@ -48,7 +50,7 @@ public class OpenXmlTests
         WorkbookPart workbookPart = document.AddWorkbookPart();
         workbookPart.Workbook = new Workbook();
         WorksheetPart part = workbookPart.AddNewPart<WorksheetPart>();
-        part.Worksheet = new Worksheet(new SheetData(NewRow(1, "h1", "h2"), NewRow(2, "a", "b"), NewRow(3, "c", "d")));
+        part.Worksheet = new Worksheet(new SheetData(NewRow(1, "h1", "h2"), NewRow(2, "a", "b"), NewRow(3, "c", "d"), new Row(new Cell { CellReference = "C4" }) { RowIndex = 4 }));
         Stylesheet styles() => workbookPart.WorkbookStylesPart.Stylesheet;
         CellFormat format(Cell cell) => (CellFormat)styles().CellFormats.ElementAt((int)cell.StyleIndex.Value);
         Cell cellAt(uint row, int col) => part.Worksheet.GetFirstChild<SheetData>().Elements<Row>().First(r => r.RowIndex == row).Elements<Cell>().ElementAt(col);
@@ -56,7 +58,8 @@ public class OpenXmlTests
         part.StyleTable(rowCount: 4);
 
         Assert.Equal(16, part.Worksheet.GetFirstChild<SheetData>().Elements<Row>().First().Elements<Cell>().Count());
-        Assert.Equal(3, part.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Count());
+        Assert.Equal(4, part.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Count());
+        Assert.Equal(Enumerable.Range(0, 11).Select(i => ExcelUtil.GetCellReference(i, 3)), part.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Last().Elements<Cell>().Select(c => c.CellReference.Value));
         CellFormat header = format(cellAt(1, 15));
         var font = (Font)styles().Fonts.ElementAt((int)header.FontId.Value);
         Assert.NotNull(font.Bold);
