@@ -144,8 +144,7 @@ namespace TALVARIO.Util
             try
             {
                 string collectionName = typeof(T).Name;
-                Insert(collectionName, t);
-                return 1;
+                return Insert(collectionName, t);
             }
             catch (Exception ex)
             {
@@ -183,8 +182,7 @@ namespace TALVARIO.Util
             try
             {
                 string collectionName = typeof(T).Name;
-                InsertMany(collectionName, list);
-                return 1;
+                return InsertMany(collectionName, list);
             }
             catch (Exception ex)
             {
@@ -211,14 +209,16 @@ namespace TALVARIO.Util
         private static List<UpdateDefinition<TDoc>> BuildUpdateDefinition<TDoc>(Object doc, string parent)
         {
             List<UpdateDefinition<TDoc>> list = new List<UpdateDefinition<TDoc>>();
-            var properties = doc.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            // Indexers have no value of their own, so they are left out.
+            var properties = doc.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0);
             foreach (System.Reflection.PropertyInfo pi in properties)
             {
                 // With parent "Address", a property City becomes the path "Address.City".
                 var fieldName = parent == null ? pi.Name : $"{parent}.{pi.Name}";
-                // Strings are reference types but are treated here as scalar values. A null nested
-                // object falls to the else branch, so the whole field is set to null.
-                if ((pi.PropertyType.IsClass || pi.PropertyType.IsInterface) && pi.PropertyType != typeof(string) && pi.GetValue(doc) != null)
+                // Strings and dictionaries are reference types but are treated here as scalar
+                // values. A null nested object falls to the else branch, so the whole field is set
+                // to null.
+                if ((pi.PropertyType.IsClass || pi.PropertyType.IsInterface) && pi.PropertyType != typeof(string) && pi.GetValue(doc) != null && !(pi.GetValue(doc) is System.Collections.IDictionary))
                 {
                     // Lists are written element by element with positional paths, so existing
                     // elements beyond the list's length stay in the stored array.
@@ -246,7 +246,7 @@ namespace TALVARIO.Util
                         var o = pi.GetValue(doc);
                         // Non-list objects are expanded one level only. A nested object inside
                         // them is written whole through a single $set.
-                        foreach (var subpi in pi.PropertyType.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                        foreach (var subpi in pi.PropertyType.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0))
                         {
                             list.Add(Builders<TDoc>.Update.Set($"{fieldName}.{subpi.Name}", subpi.GetValue(o)));
 

@@ -25,6 +25,7 @@ public class MongoOrder
     public MongoAddress Address { get; set; }
     public List<MongoLine> Lines { get; set; }
     public List<string> Tags { get; set; }
+    public Dictionary<string, int> Stock { get; set; }
 }
 
 public class MongoDBHelperTests
@@ -39,7 +40,8 @@ public class MongoDBHelperTests
         Amount = amount,
         Address = new MongoAddress { City = "Seoul", Street = "Main" },
         Lines = new List<MongoLine> { new MongoLine { Sku = "a", Qty = 1 }, new MongoLine { Sku = "b", Qty = 2 } },
-        Tags = new List<string> { "x", "y" }
+        Tags = new List<string> { "x", "y" },
+        Stock = new Dictionary<string, int> { { "a", 1 } }
     };
 
     private List<MongoOrder> Seed(params int[] amounts)
@@ -77,6 +79,8 @@ public class MongoDBHelperTests
 
         var typed = Order("typed", 6);
         Assert.Equal(1, MongoDBHelper.Insert(typed));
+        Assert.Equal(0, MongoDBHelper.Insert(typed));
+        Assert.Equal(0, MongoDBHelper.InsertMany(new List<MongoOrder> { typed }));
         Assert.Equal("typed", MongoDBHelper.FindOne<MongoOrder>(nameof(MongoOrder), typed.Id.ToString()).Name);
     }
 
@@ -94,9 +98,11 @@ public class MongoDBHelperTests
         changed.Lines[1].Qty = 9;
         changed.Tags[0] = "z";
         changed.Address.City = "Busan";
+        changed.Stock["b"] = 4;
         Assert.Equal(1, helper.Update(coll, changed, o => o.Name == "o2").ModifiedCount);
         var found = Find(changed);
         Assert.Equal((9, "b", 1, "z", "y", "Busan", "Main"), (found.Lines[1].Qty, found.Lines[1].Sku, found.Lines[0].Qty, found.Tags[0], found.Tags[1], found.Address.City, found.Address.Street));
+        Assert.Equal(new Dictionary<string, int> { { "a", 1 }, { "b", 4 } }, found.Stock);
 
         helper.Update(coll, changed, o => o.Id == changed.Id, Builders<MongoOrder>.Update.Set(o => o.Amount, 42));
         Assert.Equal(42, Find(changed).Amount);
