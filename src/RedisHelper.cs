@@ -25,8 +25,11 @@ namespace TALVARIO.Util
         /// 获取Redis连接(多例模式）
         /// </summary>
         public static ConnectionMultiplexer GetConnectionMultiplexer(string connectionString) {
-            if (!ConnectionCache.ContainsKey(connectionString)) {
-                ConnectionCache[connectionString] = GetManager(connectionString);
+            // The lock keeps two threads from each connecting for the same string.
+            lock (_locker) {
+                if (!ConnectionCache.ContainsKey(connectionString)) {
+                    ConnectionCache[connectionString] = GetManager(connectionString);
+                }
             }
             return ConnectionCache[connectionString];
         }
@@ -356,7 +359,7 @@ namespace TALVARIO.Util
         /// </summary>
         public static long Increment(string key, int index = -1) {
           key = MergeKey(key);
-          return GetDatabase(index).StringIncrement(key, flags: CommandFlags.FireAndForget);
+          return GetDatabase(index).StringIncrement(key);
         }
 
         /// <summary>
@@ -364,7 +367,7 @@ namespace TALVARIO.Util
         /// </summary>
         public static async Task<long> IncrAsync(string key, int index = -1) {
           key = MergeKey(key);
-          var res = await GetDatabase(index).StringIncrementAsync(key, flags: CommandFlags.FireAndForget);
+          var res = await GetDatabase(index).StringIncrementAsync(key);
           return res;
         }
 
@@ -373,7 +376,8 @@ namespace TALVARIO.Util
         /// </summary>
         public static long Decrement(string key, string value, int index = -1) {
           key = MergeKey(key);
-          return GetDatabase(index).HashDecrement(key, value, flags: CommandFlags.FireAndForget);
+          // Takes the counter that Increment raises down by one; value is not read.
+          return GetDatabase(index).StringDecrement(key);
         }
 
         #endregion
@@ -469,8 +473,10 @@ namespace TALVARIO.Util
           try {
             key = MergeKey(key);
             // False means either the member was already present or the call threw; the two cases
-            // are not told apart.
-            return GetDatabase(index).SetAdd(key, value);
+            // are not told apart. A given span sets the whole set's expiry.
+            bool added = GetDatabase(index).SetAdd(key, value);
+            if (span != null) GetDatabase(index).KeyExpire(key, span);
+            return added;
           } catch (Exception) {
             return false;
           }

@@ -47,11 +47,10 @@ public class RedisHelperTests : IDisposable
         Assert.False(RedisHelper.Exists(prefix + "ttl"));
         Assert.Equal(2, RedisHelper.Remove(new[] { prefix + "user", prefix + "json", prefix + "missing" }));
 
-        RedisHelper.Increment(prefix + "count");
-        await RedisHelper.IncrAsync(prefix + "count");
-        Assert.Equal(2, (int)RedisHelper.GetDatabase(-1).StringGet(Stored + "count"));
-        RedisHelper.Decrement(prefix + "hash", "field");
-        Assert.Equal(-1, (int)RedisHelper.GetDatabase(-1).HashGet(Stored + "hash", "field"));
+        Assert.Equal(1, RedisHelper.Increment(prefix + "count"));
+        Assert.Equal(2, await RedisHelper.IncrAsync(prefix + "count"));
+        Assert.Equal(1, RedisHelper.Decrement(prefix + "count", "1"));
+        Assert.Equal(1, (int)RedisHelper.GetDatabase(-1).StringGet(Stored + "count"));
     }
 
     [Fact]
@@ -59,7 +58,8 @@ public class RedisHelperTests : IDisposable
     {
         string a = prefix + "a", b = prefix + "b", users = prefix + "users";
         Assert.True(RedisHelper.SetAdd(a, "1"));
-        Assert.False(RedisHelper.SetAdd(a, "1"));
+        Assert.False(RedisHelper.SetAdd(a, "1", TimeSpan.FromMinutes(5)));
+        Assert.InRange(RedisHelper.GetDatabase(-1).KeyTimeToLive(Stored + "a").Value, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
         Assert.Equal(2, RedisHelper.SetAdd(a, new List<string> { "2", "3", "3" }));
         RedisHelper.SetAdd(b, new List<string> { "3", "4" });
         Assert.Equal(3, RedisHelper.SetLength(a));
