@@ -381,7 +381,6 @@ namespace TALVARIO.Util {
                                         string msg = ex.Message;
                                     }
 
-
                                     // One "{!" cell is enough to drop the whole row, so the
                                     // remaining cells are not checked.
                                     break;
@@ -539,16 +538,7 @@ namespace TALVARIO.Util {
                 if (insertRows % fixlines != 0) insertRows += fixlines - (insertRows % fixlines); //补足为FIXLINES的倍数
             }
 
-            // Cells queued for unlocking below the template row end up insertRows - 1 rows lower,
-            // once the rows are inserted here and the template row is deleted.
-            foreach (string key in unlockcells.Keys.Cast<string>().ToList()) {
-                string[] loc = key.Split(',');
-                if (Convert.ToInt32(loc[0]) > starRow) {
-                    object style = unlockcells[key];
-                    unlockcells.Remove(key);
-                    unlockcells.Add((Convert.ToInt32(loc[0]) + insertRows - 1) + "," + loc[1] + "," + loc[2], style);
-                }
-            }
+            MoveUnlockCells(unlockcells, starRow, insertRows);
 
             // When the template row is the last row, an empty row one unit high is created below
             // it, so the ShiftRows call below has a range to move.
@@ -656,6 +646,21 @@ namespace TALVARIO.Util {
                         diestCell.SetCellValue(value);
                     }
 
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cells queued for unlocking below the template row end up insertRows - 1 rows lower, once
+        /// the rows are inserted and the template row is deleted.
+        /// </summary>
+        internal static void MoveUnlockCells(Hashtable unlockcells, int starRow, int insertRows) {
+            foreach (string key in unlockcells.Keys.Cast<string>().ToList()) {
+                string[] loc = key.Split(',');
+                if (Convert.ToInt32(loc[0]) > starRow) {
+                    object style = unlockcells[key];
+                    unlockcells.Remove(key);
+                    unlockcells.Add((Convert.ToInt32(loc[0]) + insertRows - 1) + "," + loc[1] + "," + loc[2], style);
                 }
             }
         }

@@ -630,18 +630,7 @@ namespace TALVARIO.Util
             {
                 if (rowlines % fixlines != 0) rowlines += fixlines - rowlines % fixlines; //采用既定行数插值
             }
-            // Cells queued for unlocking below the template row end up rowlines - 1 rows lower,
-            // once the rows are inserted here and the template row is deleted.
-            foreach (string key in unlockcells.Keys.Cast<string>().ToList())
-            {
-                string[] pos = key.Split(',');
-                if (Convert.ToInt32(pos[0]) > starRow)
-                {
-                    object style = unlockcells[key];
-                    unlockcells.Remove(key);
-                    unlockcells.Add((Convert.ToInt32(pos[0]) + rowlines - 1) + "," + pos[1] + "," + pos[2], style);
-                }
-            }
+            ExcelHandler.MoveUnlockCells(unlockcells, starRow, rowlines);
             // ShiftRows needs rows below the template, so a 1-height filler row is added when the
             // template is the last row.
             if (starRow >= sheet.LastRowNum) //如果当前行号和最后的行号比较，小于代表后面的行数不止一行
