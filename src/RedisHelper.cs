@@ -376,8 +376,7 @@ namespace TALVARIO.Util
         /// </summary>
         public static long Decrement(string key, string value, int index = -1) {
           key = MergeKey(key);
-          // Takes the counter that Increment raises down by one; value is not read.
-          return GetDatabase(index).StringDecrement(key);
+          return GetDatabase(index).HashDecrement(key, value);
         }
 
         #endregion

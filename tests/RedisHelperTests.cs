@@ -49,8 +49,9 @@ public class RedisHelperTests : IDisposable
 
         Assert.Equal(1, RedisHelper.Increment(prefix + "count"));
         Assert.Equal(2, await RedisHelper.IncrAsync(prefix + "count"));
-        Assert.Equal(1, RedisHelper.Decrement(prefix + "count", "1"));
-        Assert.Equal(1, (int)RedisHelper.GetDatabase(-1).StringGet(Stored + "count"));
+        Assert.Equal(-1, RedisHelper.Decrement(prefix + "stock", "apples"));
+        Assert.Equal(-2, RedisHelper.Decrement(prefix + "stock", "apples"));
+        Assert.Equal(-2, (int)RedisHelper.GetDatabase(-1).HashGet(Stored + "stock", "apples"));
     }
 
     [Fact]
