@@ -87,11 +87,11 @@ namespace TALVARIO.Util {
                                 // A #var directive must contain "=". Without it, Substring throws
                                 // on IndexOf returning -1.
                                 string varName = vardata.Substring(0, vardata.IndexOf("=")).Trim();
-                                string varTabelName = vardata.Substring(vardata.IndexOf("=") + 1).Trim();
+                                string varTableName = vardata.Substring(vardata.IndexOf("=") + 1).Trim();
                                 // A #var must name a DataTable present in the DataSet by
                                 // TableName, otherwise the export stops.
-                                if (hsTables.ContainsKey(varTabelName)) {
-                                    hsVars.Add(varName, varTabelName);
+                                if (hsTables.ContainsKey(varTableName)) {
+                                    hsVars.Add(varName, varTableName);
                                 } else {
                                     throw new Exception("#var指令定义的表变量在数据源中不存在!");
                                 }
@@ -106,11 +106,11 @@ namespace TALVARIO.Util {
                                 // The separator must be " in " with spaces on both sides. The 4
                                 // skips that separator.
                                 string varName = vardata.Substring(0, vardata.IndexOf(" in ")).Trim();
-                                string varTabelName = vardata.Substring(vardata.IndexOf(" in ") + 4).Trim();
+                                string varTableName = vardata.Substring(vardata.IndexOf(" in ") + 4).Trim();
                                 // #foreach can only refer to a name declared by an earlier #var
                                 // row, because Config rows are read top to bottom.
-                                if (hsVars.ContainsKey(varTabelName)) {
-                                    hsForeach.Add(varName, varTabelName);
+                                if (hsVars.ContainsKey(varTableName)) {
+                                    hsForeach.Add(varName, varTableName);
                                 } else {
                                     throw new Exception("#foreach遍历的表对象未定义!");
                                 }
@@ -201,21 +201,21 @@ namespace TALVARIO.Util {
                                     //重置
                                     if (ms.Count == 1 && value == "{$" + key + "}") {
                                         try {
-                                            object feildValue = htRecordSetting[key];
-                                            if (feildValue != null && feildValue != DBNull.Value) {
-                                                if (feildValue is string) {
-                                                    cell.SetCellValue(feildValue.ToString());
-                                                } else if (feildValue is decimal || feildValue is int || feildValue is long || feildValue is double) {
-                                                    cell.SetCellValue(Convert.ToDouble(feildValue));
-                                                } else if (feildValue is bool) {
-                                                    cell.SetCellValue(Convert.ToBoolean(feildValue));
-                                                } else if (feildValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
-                                                    PictureType format = ExcelHandler.GetImageFormat(feildValue as byte[]);
+                                            object fieldValue = htRecordSetting[key];
+                                            if (fieldValue != null && fieldValue != DBNull.Value) {
+                                                if (fieldValue is string) {
+                                                    cell.SetCellValue(fieldValue.ToString());
+                                                } else if (fieldValue is decimal || fieldValue is int || fieldValue is long || fieldValue is double) {
+                                                    cell.SetCellValue(Convert.ToDouble(fieldValue));
+                                                } else if (fieldValue is bool) {
+                                                    cell.SetCellValue(Convert.ToBoolean(fieldValue));
+                                                } else if (fieldValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
+                                                    PictureType format = ExcelHandler.GetImageFormat(fieldValue as byte[]);
                                                     // GetImageFormat returns the default value 0 for
                                                     // bytes it cannot read as a picture. No picture is
                                                     // added then, but the cell is still cleared.
                                                     if (format != 0) {
-                                                        int imgId = workbook.AddPicture(feildValue as byte[], format);
+                                                        int imgId = workbook.AddPicture(fieldValue as byte[], format);
                                                         IClientAnchor anchor;
                                                         if (cell is HSSFCell)
                                                             anchor = new HSSFClientAnchor(0, 0, 0, 0, colIndex, rowIndex, colIndex, rowIndex);
@@ -229,10 +229,10 @@ namespace TALVARIO.Util {
                                                     }
                                                     //删除原格子
                                                     cell.SetCellValue(string.Empty);
-                                                } else if (feildValue is DateTime) {
-                                                    cell.SetCellValue(feildValue.ToDateTime().ToString("yyyy-MM-dd"));
+                                                } else if (fieldValue is DateTime) {
+                                                    cell.SetCellValue(fieldValue.ToDateTime().ToString("yyyy-MM-dd"));
                                                 } else {
-                                                    cell.SetCellValue(feildValue.ToString());
+                                                    cell.SetCellValue(fieldValue.ToString());
                                                 }
                                             } else {
                                                 cell.SetCellValue(string.Empty);
@@ -256,14 +256,14 @@ namespace TALVARIO.Util {
                                             if (value.IndexOf(".blank") != -1)
                                                 value = value.Replace("{$" + key + "}", string.Empty);
                                             else {
-                                                object feildValue = null;
+                                                object fieldValue = null;
                                                 try {
-                                                    feildValue = htRecordSetting[key];
+                                                    fieldValue = htRecordSetting[key];
 
-                                                    if (feildValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
-                                                        PictureType format = ExcelHandler.GetImageFormat(feildValue as byte[]);
+                                                    if (fieldValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
+                                                        PictureType format = ExcelHandler.GetImageFormat(fieldValue as byte[]);
                                                         if (format != 0) {
-                                                            int imgId = workbook.AddPicture(feildValue as byte[], format);
+                                                            int imgId = workbook.AddPicture(fieldValue as byte[], format);
                                                             IClientAnchor anchor;
                                                             if (cell is HSSFCell)
                                                                 anchor = new HSSFClientAnchor(0, 0, 0, 0, colIndex, rowIndex, colIndex, rowIndex);
@@ -272,16 +272,16 @@ namespace TALVARIO.Util {
                                                             //插入到任意单元格
                                                             sheetContent.CreateDrawingPatriarch().CreatePicture(anchor, imgId).Resize();
                                                         }
-                                                        feildValue = string.Empty;
-                                                    } else if (feildValue is DateTime) {
-                                                        feildValue = feildValue.ToDateTime().ToString("yyyy-MM-dd");
+                                                        fieldValue = string.Empty;
+                                                    } else if (fieldValue is DateTime) {
+                                                        fieldValue = fieldValue.ToDateTime().ToString("yyyy-MM-dd");
                                                     }
                                                 } catch {
                                                 }
 
                                                 // A key with no record value gives null here, and it
                                                 // is replaced with the result of ToStringHasNull.
-                                                value = value.Replace("{$" + key + "}", feildValue.ToStringHasNull());
+                                                value = value.Replace("{$" + key + "}", fieldValue.ToStringHasNull());
                                             }
                                         }
                                         cell.SetCellValue(value);
@@ -444,7 +444,7 @@ namespace TALVARIO.Util {
         }
 
         public static IWorkbook ExprotExcel(DataSet sourceData, string filePath) {
-            IWorkbook hssfworkbook = null;
+            IWorkbook workbook = null;
             //循环保存用FileMode.Append方式
             FileStream templateFile = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             // A single Read call is relied on to fill the whole buffer with the template.
@@ -456,8 +456,8 @@ namespace TALVARIO.Util {
 
             // The extension without its dot selects the format, for example "xlsx" from "a.xlsx".
             string excelType = Path.GetExtension(filePath)?.TrimStart('.');
-            hssfworkbook = ExcelHandler.Export(templateFileBuffer, sourceData, excelType);
-            return hssfworkbook;
+            workbook = ExcelHandler.Export(templateFileBuffer, sourceData, excelType);
+            return workbook;
         }
 
 
@@ -520,11 +520,11 @@ namespace TALVARIO.Util {
         /// <summary>
         /// 插入记录行及记录
         /// </summary>
-        /// <param name="starRow"></param>
+        /// <param name="startRow"></param>
         /// <param name="sheet"></param>
         /// <param name="srcData"></param>
-        private static void insertRow(Hashtable unlockcells, int starRow, ISheet sheet, DataTable srcData, int fixlines, bool lastAppendRows = false) {
-            IRow srcRow = sheet.GetRow(starRow);
+        private static void insertRow(Hashtable unlockcells, int startRow, ISheet sheet, DataTable srcData, int fixlines, bool lastAppendRows = false) {
+            IRow srcRow = sheet.GetRow(startRow);
             int insertRows = fixlines;
 
             // At least fixLines rows are inserted even when there are fewer records. The extra
@@ -538,35 +538,35 @@ namespace TALVARIO.Util {
                 if (insertRows % fixlines != 0) insertRows += fixlines - (insertRows % fixlines); //补足为FIXLINES的倍数
             }
 
-            MoveUnlockCells(unlockcells, starRow, insertRows);
+            MoveUnlockCells(unlockcells, startRow, insertRows);
 
             // When the template row is the last row, an empty row one unit high is created below
             // it, so the ShiftRows call below has a range to move.
-            if (starRow >= sheet.LastRowNum) {
+            if (startRow >= sheet.LastRowNum) {
                 IRow srcLastRow = sheet.CreateRow(sheet.LastRowNum + 1);
                 srcLastRow.Height = 1;
             }
 
             // Moves everything under the template row down by insertRows to make room. Merged
             // regions are not shifted here; CheckAndMerged adds new ones for each created row.
-            sheet.ShiftRows(starRow + 1, sheet.LastRowNum, insertRows, true, false);
+            sheet.ShiftRows(startRow + 1, sheet.LastRowNum, insertRows, true, false);
             for (int i = 0; i < insertRows; i++) {
 
-                IRow dstRow = sheet.CreateRow(starRow + i + 1);
+                IRow dstRow = sheet.CreateRow(startRow + i + 1);
                 dstRow.Height = srcRow.Height;
 
                 // A column of the template row without a cell is copied as a blank cell.
                 for (int j = srcRow.FirstCellNum; j < srcRow.LastCellNum; j++) {
                     ICell cell = srcRow.GetCell(j, MissingCellPolicy.CREATE_NULL_AS_BLANK);
-                    ICell diestCell = dstRow.CreateCell(j);
-                    diestCell.CellStyle = cell.CellStyle;
+                    ICell dstCell = dstRow.CreateCell(j);
+                    dstCell.CellStyle = cell.CellStyle;
 
                     // The copied cell type stays the template's. When a String template cell
                     // receives a number, SetCellValue changes the cell type.
-                    diestCell.SetCellType(cell.CellType);
+                    dstCell.SetCellType(cell.CellType);
 
                     //合并判断
-                    CheckAndMerged(sheet, starRow, j, insertRows, starRow + i + 1);
+                    CheckAndMerged(sheet, startRow, j, insertRows, startRow + i + 1);
                     //赋记录值
 
                     if (i >= srcData.Rows.Count) continue;
@@ -587,22 +587,22 @@ namespace TALVARIO.Util {
 
                             if (ms.Count == 1 && value == "{!" + objname + "." + fieldname + "}") {
                                 try {
-                                    object feildValue = srcData.Rows[i][fieldname];
+                                    object fieldValue = srcData.Rows[i][fieldname];
 
-                                    if (feildValue != null && feildValue != DBNull.Value) {
-                                        if (feildValue is string) {
-                                            diestCell.SetCellValue(feildValue.ToString());
-                                        } else if (feildValue is decimal || feildValue is int || feildValue is long || feildValue is double) {
-                                            diestCell.SetCellValue(Convert.ToDouble(feildValue));
-                                        } else if (feildValue is bool) {
-                                            diestCell.SetCellValue(Convert.ToBoolean(feildValue));
-                                        } else if (feildValue is DateTime) {
-                                            diestCell.SetCellValue(Convert.ToDateTime(feildValue).ToString("yyyy-MM-dd"));
+                                    if (fieldValue != null && fieldValue != DBNull.Value) {
+                                        if (fieldValue is string) {
+                                            dstCell.SetCellValue(fieldValue.ToString());
+                                        } else if (fieldValue is decimal || fieldValue is int || fieldValue is long || fieldValue is double) {
+                                            dstCell.SetCellValue(Convert.ToDouble(fieldValue));
+                                        } else if (fieldValue is bool) {
+                                            dstCell.SetCellValue(Convert.ToBoolean(fieldValue));
+                                        } else if (fieldValue is DateTime) {
+                                            dstCell.SetCellValue(Convert.ToDateTime(fieldValue).ToString("yyyy-MM-dd"));
                                         } else {
-                                            diestCell.SetCellValue(feildValue.ToString());
+                                            dstCell.SetCellValue(fieldValue.ToString());
                                         }
                                     } else {
-                                        diestCell.SetCellValue(string.Empty);
+                                        dstCell.SetCellValue(string.Empty);
                                     }
                                 } catch {
                                 }
@@ -613,10 +613,10 @@ namespace TALVARIO.Util {
                                     fieldname = mk.Groups[0].Value.Split('.')[1].Replace(":unlock", string.Empty);
                                     if (value.IndexOf(":unlock}") != -1) {
                                         value = value.Replace(":unlock", string.Empty);
-                                        // The cell is registered under starRow + i. The GUID
+                                        // The cell is registered under startRow + i. The GUID
                                         // suffix lets the same cell be added more than once
                                         // without a duplicate-key error.
-                                        unlockcells.Add((starRow + i).ToString() + "," + j.ToString() + "," + Guid.NewGuid().ToString(), diestCell.CellStyle);
+                                        unlockcells.Add((startRow + i).ToString() + "," + j.ToString() + "," + Guid.NewGuid().ToString(), dstCell.CellStyle);
                                     }
                                     // The field name "blank" deletes the placeholder instead of
                                     // reading a column.
@@ -635,15 +635,15 @@ namespace TALVARIO.Util {
                                     }
                                 }
 
-                                diestCell.SetCellValue(value);
+                                dstCell.SetCellValue(value);
                             }
                         }
 
 
                     } else if (cell.CellType == CellType.Formula) {
-                        CopyFormula(cell, diestCell, i + 1);
+                        CopyFormula(cell, dstCell, i + 1);
                     } else {
-                        diestCell.SetCellValue(value);
+                        dstCell.SetCellValue(value);
                     }
 
                 }
@@ -654,10 +654,10 @@ namespace TALVARIO.Util {
         /// Cells queued for unlocking below the template row end up insertRows - 1 rows lower, once
         /// the rows are inserted and the template row is deleted.
         /// </summary>
-        internal static void MoveUnlockCells(Hashtable unlockcells, int starRow, int insertRows) {
+        internal static void MoveUnlockCells(Hashtable unlockcells, int startRow, int insertRows) {
             foreach (string key in unlockcells.Keys.Cast<string>().ToList()) {
                 string[] loc = key.Split(',');
-                if (Convert.ToInt32(loc[0]) > starRow) {
+                if (Convert.ToInt32(loc[0]) > startRow) {
                     object style = unlockcells[key];
                     unlockcells.Remove(key);
                     unlockcells.Add((Convert.ToInt32(loc[0]) + insertRows - 1) + "," + loc[1] + "," + loc[2], style);
@@ -885,12 +885,12 @@ namespace TALVARIO.Util {
         /// 人名币量化
         public static string MoneyToUpper(string strAmount) {
             string strUpper = null;
-            bool isNag = false;
+            bool isNegative = false;
             // A leading "-" is removed here and added back as "负" at the end. An empty or blank
             // string throws on Substring.
             if (strAmount.Trim().Substring(0, 1) == "-") {
                 strAmount = strAmount.Trim().Remove(0, 1);
-                isNag = true;
+                isNegative = true;
             }
             string strLower = null;
             string strChar = null;
@@ -1038,7 +1038,7 @@ namespace TALVARIO.Util {
                 strUpperTemp = "零圆整";
             }
             strUpper = strUpperTemp;
-            if (isNag) {
+            if (isNegative) {
                 return "负" + strUpper;
             } else {
                 return strUpper;

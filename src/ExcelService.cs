@@ -50,29 +50,29 @@ namespace TALVARIO.Util
         /// <returns></returns>
         public static IWorkbook Execute(Stream file, DataSet dsResult, string excelType = "xls", bool allowEditExcel = true, bool isOpen = true, String path = "")
         {
-            IWorkbook hssfworkbook = null;
+            IWorkbook workbook = null;
             ISheet sheet = null;
             ISheet sheetConfig = null;
             // Only the exact extension "xlsx" (any case) opens an XSSF workbook; every other
             // value, including an empty string, is read as the legacy binary format.
             if (excelType.ToLower() == "xlsx")
             {
-                hssfworkbook = new XSSFWorkbook(file);
+                workbook = new XSSFWorkbook(file);
             }
             else
             {
-                hssfworkbook = new HSSFWorkbook(file);
+                workbook = new HSSFWorkbook(file);
             }
-            sheet = hssfworkbook.GetSheet("Content");
-            sheetConfig = hssfworkbook.GetSheet("Config");
+            sheet = workbook.GetSheet("Content");
+            sheetConfig = workbook.GetSheet("Config");
             if (sheet == null) throw new Exception("模板异常，请检查模板里是否有Content工作表！");
             if (sheetConfig == null) throw new Exception("模板异常，请检查模板里是否有Config工作表！");
             // Keyed by DataTable.TableName, so two tables in the DataSet with the same name throw
             // from Hashtable.Add.
-            System.Collections.Hashtable _initalVariable = new System.Collections.Hashtable(); //放置需要预先定义的变量，如各种数据对象 如entireTable
+            System.Collections.Hashtable _initialVariable = new System.Collections.Hashtable(); //放置需要预先定义的变量，如各种数据对象 如entireTable
             System.Collections.Hashtable _append = new System.Collections.Hashtable();//放置需要额外定义的数量如Today计算
             System.Collections.Hashtable _appendAndAlias = new System.Collections.Hashtable();//放置额外定义的变量要条件相对应
-            System.Collections.Hashtable _tablename_foreachname = new System.Collections.Hashtable();  //放置foreach对应的表的关系  如 item
+            System.Collections.Hashtable _varname_tablename = new System.Collections.Hashtable();  //放置foreach对应的表的关系  如 item
             System.Collections.Hashtable _foreachname_tableData = new System.Collections.Hashtable();  //放置foreach对应的表数据实体
             System.Collections.ArrayList _tablerow = new System.Collections.ArrayList();
             System.Collections.Hashtable _rowtable = new System.Collections.Hashtable();
@@ -86,11 +86,11 @@ namespace TALVARIO.Util
             {
                 for (int i = 0; i < dsResult.Tables.Count; i++)
                 {
-                    _initalVariable.Add(dsResult.Tables[i].TableName, dsResult.Tables[i]);
+                    _initialVariable.Add(dsResult.Tables[i].TableName, dsResult.Tables[i]);
                 }
             }
             // Config directives run top to bottom. A #foreach can only refer to a #var on an
-            // earlier row, because the variable must already be in _tablename_foreachname.
+            // earlier row, because the variable must already be in _varname_tablename.
             for (int i = 0; i <= sheetConfig.LastRowNum; i++)
             {
                 if (sheetConfig.GetRow(i) != null)
@@ -110,12 +110,10 @@ namespace TALVARIO.Util
                                 // IndexOf returns -1.
                                 string varname = vartemp.Substring(0, vartemp.IndexOf("=")).Trim();
                                 string vartablename = vartemp.Substring(vartemp.IndexOf("=") + 1).Trim();
-                                if (_initalVariable.ContainsKey(vartablename))
+                                if (_initialVariable.ContainsKey(vartablename))
                                 {
-                                    // The map is from variable name to table name, although the
-                                    // field name says the reverse. A duplicate #var name throws
-                                    // from Hashtable.Add.
-                                    _tablename_foreachname.Add(varname, vartablename);
+                                    // A duplicate #var name throws from Hashtable.Add.
+                                    _varname_tablename.Add(varname, vartablename);
                                     break;
                                 }
                                 else throw new Exception("#var指令定义的表变量在数据源中不存在!");
@@ -127,7 +125,7 @@ namespace TALVARIO.Util
                                 // "item". The " in " must have a space on each side.
                                 string foreachname = foreachtemp.Substring(0, foreachtemp.IndexOf(" in ")).Trim();
                                 string tablename = foreachtemp.Substring(foreachtemp.IndexOf(" in ") + 4).Trim();
-                                if (_tablename_foreachname.ContainsKey(tablename))
+                                if (_varname_tablename.ContainsKey(tablename))
                                 {
                                     _rowtable.Add(foreachname, tablename);
                                     break;
@@ -157,9 +155,9 @@ namespace TALVARIO.Util
             // single-value aliases and foreach bindings from the parsed directives.
             if (_appendAndAlias.Count == 0 && _foreachname_tableData.Count == 0)
             {
-                foreach (DictionaryEntry variables in _initalVariable)
+                foreach (DictionaryEntry variables in _initialVariable)
                 {
-                    foreach (DictionaryEntry tablename in _tablename_foreachname)
+                    foreach (DictionaryEntry tablename in _varname_tablename)
                     {
                         try
                         {
@@ -188,7 +186,7 @@ namespace TALVARIO.Util
                         {
                             // GetKeyFromValue looks up the #var name that points at this table.
                             // The #foreach entry binds when its "in" target matches that name.
-                            if (rowtablename.Value.ToString() == GetKeyFromValue(_tablename_foreachname, variables.Key).ToString())
+                            if (rowtablename.Value.ToString() == GetKeyFromValue(_varname_tablename, variables.Key).ToString())
                             {
                                 // If two #foreach names use the same variable, both get the same
                                 // DataTable. Exceptions are swallowed, so a mismatch leaves the
@@ -270,7 +268,7 @@ namespace TALVARIO.Util
                                                     PictureType pictureType = GetImageFormat(val as byte[]);
                                                     if (pictureType != PictureType.None)
                                                     {
-                                                        int pictureIndex = hssfworkbook.AddPicture(val as byte[], pictureType);
+                                                        int pictureIndex = workbook.AddPicture(val as byte[], pictureType);
                                                         IClientAnchor anchor = null;
                                                         if (cell is NPOI.HSSF.UserModel.HSSFCell)
                                                             anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
@@ -335,7 +333,7 @@ namespace TALVARIO.Util
                                                         if (pictureType != PictureType.None)
                                                         {
                                                             //获取该图片在workbook的索引
-                                                            int pictureIndex = hssfworkbook.AddPicture(val as byte[], pictureType);
+                                                            int pictureIndex = workbook.AddPicture(val as byte[], pictureType);
                                                             IClientAnchor anchor = null;
                                                             if (cell is NPOI.HSSF.UserModel.HSSFCell)
                                                                 anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
@@ -413,10 +411,10 @@ namespace TALVARIO.Util
             if (_append.ContainsKey("lastAppendRows")) lastAppendRows = _append["lastAppendRows"].ToString() == "1";
             for (int i = _tablerow.Count - 1; i >= 0; i--)
             {
-                int rowOffest = Convert.ToInt32(_tablerow[i].ToString());
+                int rowOffset = Convert.ToInt32(_tablerow[i].ToString());
                 // Each template row is kept, and its copies are inserted directly below it. The
                 // original is removed in the cleanup pass.
-                insertRow(_unlockCell, rowOffest, sheet, _rowindex_tableData[rowOffest] as DataTable, fixLines, lastAppendRows);
+                insertRow(_unlockCell, rowOffset, sheet, _rowindex_tableData[rowOffset] as DataTable, fixLines, lastAppendRows);
             }
 
             #endregion
@@ -486,24 +484,24 @@ namespace TALVARIO.Util
 
             // The Content sheet is renamed before Config is removed, so indices do not move under
             // it.
-            hssfworkbook.SetSheetName(hssfworkbook.GetSheetIndex(sheet), "Sheet1");
+            workbook.SetSheetName(workbook.GetSheetIndex(sheet), "Sheet1");
             //Config工作表一定要删除否则模板二次使用会出错
-            if (hssfworkbook.GetSheetIndex("Config") >= 0)
-                hssfworkbook.RemoveSheetAt(hssfworkbook.GetSheetIndex("Config"));
-            if (hssfworkbook.GetSheetIndex("标签对照表") >= 0)
-                hssfworkbook.RemoveSheetAt(hssfworkbook.GetSheetIndex("标签对照表"));
+            if (workbook.GetSheetIndex("Config") >= 0)
+                workbook.RemoveSheetAt(workbook.GetSheetIndex("Config"));
+            if (workbook.GetSheetIndex("标签对照表") >= 0)
+                workbook.RemoveSheetAt(workbook.GetSheetIndex("标签对照表"));
 
             /// 设置工作簿全体cell格式，并解锁特定的单元格
             foreach (DictionaryEntry cellinfo in _unlockCell)
             {
-                ICellStyle cellStyle = hssfworkbook.CreateCellStyle();
+                ICellStyle cellStyle = workbook.CreateCellStyle();
                 cellStyle.BorderBottom = (cellinfo.Value as ICellStyle).BorderBottom;
                 cellStyle.BorderLeft = (cellinfo.Value as ICellStyle).BorderLeft;
                 cellStyle.BorderRight = (cellinfo.Value as ICellStyle).BorderRight;
                 cellStyle.BorderTop = (cellinfo.Value as ICellStyle).BorderTop;
                 cellStyle.DataFormat = (cellinfo.Value as ICellStyle).DataFormat;
                 cellStyle.VerticalAlignment = (cellinfo.Value as ICellStyle).VerticalAlignment;
-                cellStyle.SetFont((cellinfo.Value as ICellStyle).GetFont(hssfworkbook));
+                cellStyle.SetFont((cellinfo.Value as ICellStyle).GetFont(workbook));
                 cellStyle.IsLocked = false;//不对锁定进行设定的情况下，设置protectString后都是锁定状态，所以特定解锁解锁单元格
                 // The key is "row,column,guid", and only the first two parts are used. If two
                 // entries share a cell, the last one processed wins.
@@ -518,7 +516,7 @@ namespace TALVARIO.Util
             // The caller's stream is closed here, even though the workbook has already been built
             // from it.
             file.Close();
-            return hssfworkbook;
+            return workbook;
             #endregion  生成Excel文件
         }
 
@@ -529,15 +527,15 @@ namespace TALVARIO.Util
         /// </summary>
         public static IWorkbook ExprotExcel(DataSet sourceData, string filePath)
         {
-            IWorkbook hssfworkbook = null;
+            IWorkbook workbook = null;
             FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             byte[] fileByte = new byte[file.Length];
             file.Read(fileByte, 0, fileByte.Length);
             file.Close();
             file.Dispose();
             string excelType = System.IO.Path.GetExtension(filePath)?.TrimStart('.');
-            hssfworkbook = Export(fileByte, sourceData, excelType);
-            return hssfworkbook;
+            workbook = Export(fileByte, sourceData, excelType);
+            return workbook;
         }
 
         #region 工具方法
@@ -616,12 +614,12 @@ namespace TALVARIO.Util
         /// 在模板行下插入数据行，并用数据表内容填充
         /// </summary>
         /// <param name="sheet"></param>
-        /// <param name="starRow"></param>
+        /// <param name="startRow"></param>
         /// <param name="srcData"></param>
         /// <param name="fixlines"></param>
-        private static void insertRow(Hashtable unlockcells, int starRow, ISheet sheet, DataTable srcData, int fixlines, bool lastAppendRows = false)
+        private static void insertRow(Hashtable unlockcells, int startRow, ISheet sheet, DataTable srcData, int fixlines, bool lastAppendRows = false)
         {
-            IRow utilrow = sheet.GetRow(starRow);
+            IRow srcRow = sheet.GetRow(startRow);
             int rowlines = fixlines;
             // rowlines = max(fixlines, data row count). With lastAppendRows it rounds up to a
             // multiple of fixlines, for example 7 rows with fixlines 5 gives 10.
@@ -630,34 +628,34 @@ namespace TALVARIO.Util
             {
                 if (rowlines % fixlines != 0) rowlines += fixlines - rowlines % fixlines; //采用既定行数插值
             }
-            ExcelHandler.MoveUnlockCells(unlockcells, starRow, rowlines);
+            ExcelHandler.MoveUnlockCells(unlockcells, startRow, rowlines);
             // ShiftRows needs rows below the template, so a 1-height filler row is added when the
             // template is the last row.
-            if (starRow >= sheet.LastRowNum) //如果当前行号和最后的行号比较，小于代表后面的行数不止一行
+            if (startRow >= sheet.LastRowNum) //如果当前行号和最后的行号比较，小于代表后面的行数不止一行
             {
                 IRow tmprow = sheet.CreateRow(sheet.LastRowNum + 1);
                 tmprow.Height = 1;
             }
             // Pushes everything under the template down by rowlines to make room. Formulas are
             // adjusted, but row heights are not kept.
-            sheet.ShiftRows(starRow + 1, sheet.LastRowNum, rowlines, true, false);
+            sheet.ShiftRows(startRow + 1, sheet.LastRowNum, rowlines, true, false);
             for (int i = 0; i < rowlines; i++)
             {
-                IRow row = sheet.CreateRow(starRow + i + 1);
-                row.Height = utilrow.Height;
+                IRow row = sheet.CreateRow(startRow + i + 1);
+                row.Height = srcRow.Height;
                 // Copies every cell from the first to the last physical cell. A gap in the
                 // template row is copied as a blank cell.
-                int firstindex = utilrow.FirstCellNum;
-                while (firstindex < utilrow.LastCellNum)
+                int firstindex = srcRow.FirstCellNum;
+                while (firstindex < srcRow.LastCellNum)
                 {
-                    ICell cell = utilrow.GetCell(firstindex, MissingCellPolicy.CREATE_NULL_AS_BLANK);
-                    ICell celltest = row.CreateCell(firstindex);
-                    celltest.CellStyle = cell.CellStyle;
-                    celltest.SetCellType(cell.CellType);
+                    ICell cell = srcRow.GetCell(firstindex, MissingCellPolicy.CREATE_NULL_AS_BLANK);
+                    ICell dstCell = row.CreateCell(firstindex);
+                    dstCell.CellStyle = cell.CellStyle;
+                    dstCell.SetCellType(cell.CellType);
 
                     // This is called for every new cell; it adds a merged region once a row, in
                     // line with the template cell's merge.
-                    CheckAndMerged(sheet, starRow, firstindex, rowlines, starRow + i + 1);
+                    CheckAndMerged(sheet, startRow, firstindex, rowlines, startRow + i + 1);
 
                     //在原先基础上进行显性扩展,模拟插值
 
@@ -694,29 +692,29 @@ namespace TALVARIO.Util
                                     {
                                         if (val is String)
                                         {
-                                            celltest.SetCellValue(val.ToString());
+                                            dstCell.SetCellValue(val.ToString());
                                         }
                                         else if (val is decimal || val is int || val is Int64 || val is double)
                                         {
-                                            celltest.SetCellValue(Convert.ToDouble(val));
+                                            dstCell.SetCellValue(Convert.ToDouble(val));
                                         }
                                         else if (val is Boolean)
                                         {
-                                            celltest.SetCellValue(Convert.ToBoolean(val));
+                                            dstCell.SetCellValue(Convert.ToBoolean(val));
                                         }
                                         else if (val is DateTime)
                                         {
                                             //************************特别注意，这里设定的是单元格内部时间的格式************************
-                                            celltest.SetCellValue(Convert.ToDateTime(val).ToString("yyyy-MM-dd"));//设置日期格式,有外部设定批量设定（ExcelOperation.SetDateFormat）
+                                            dstCell.SetCellValue(Convert.ToDateTime(val).ToString("yyyy-MM-dd"));//设置日期格式,有外部设定批量设定（ExcelOperation.SetDateFormat）
                                         }
                                         else
                                         {
-                                            celltest.SetCellValue(val.ToString());
+                                            dstCell.SetCellValue(val.ToString());
                                         }
                                     }
                                     else
                                     {
-                                        celltest.SetCellValue(string.Empty);
+                                        dstCell.SetCellValue(string.Empty);
                                     }
                                 }
                                 catch { }
@@ -730,10 +728,10 @@ namespace TALVARIO.Util
                                     if (cellstring.IndexOf(":unlock}") != -1)//一次性解锁多个变量也只会解锁一个字段
                                     {
                                         cellstring = cellstring.Replace(":unlock", string.Empty);
-                                        // The key uses starRow + i, which is one row above the new
-                                        // row (starRow + i + 1). It is also checked against the
+                                        // The key uses startRow + i, which is one row above the new
+                                        // row (startRow + i + 1). It is also checked against the
                                         // later ShiftRows adjustments.
-                                        unlockcells.Add((starRow + i).ToString() + "," + firstindex.ToString() + "," + Guid.NewGuid().ToString(), celltest.CellStyle);
+                                        unlockcells.Add((startRow + i).ToString() + "," + firstindex.ToString() + "," + Guid.NewGuid().ToString(), dstCell.CellStyle);
                                     }
                                     // Columns named "blank" in any case are removed instead of
                                     // being filled.
@@ -755,14 +753,14 @@ namespace TALVARIO.Util
                                         cellstring = cellstring.Replace("{!" + tablename + "." + columnname + "}", val);
                                     }
                                 }
-                                celltest.SetCellValue(cellstring);
+                                dstCell.SetCellValue(cellstring);
                             }
                         }
                     }
                     else if (cell.CellType == CellType.Formula)
-                        ExcelHandler.CopyFormula(cell, celltest, i + 1);
+                        ExcelHandler.CopyFormula(cell, dstCell, i + 1);
                     else
-                        celltest.SetCellValue(cellstring);
+                        dstCell.SetCellValue(cellstring);
                     firstindex++;
                 }
             }
@@ -881,7 +879,7 @@ namespace TALVARIO.Util
         public static DataSet ParseExcelToDataSet(DataSet sourceData, string filePath)
         {
             #region 整理数据
-            IWorkbook hssfworkbook = null;
+            IWorkbook workbook = null;
             ISheet sheet = null;
             DataSet ds = sourceData;
             DataTable dt = new DataTable("List$");
@@ -892,13 +890,13 @@ namespace TALVARIO.Util
                 string excelType = System.IO.Path.GetExtension(filePath)?.TrimStart('.');
                 if (excelType.ToLower() == "xlsx")
                 {
-                    hssfworkbook = new XSSFWorkbook(new MemoryStream(fileByte));
+                    workbook = new XSSFWorkbook(new MemoryStream(fileByte));
                 }
                 else
                 {
-                    hssfworkbook = new HSSFWorkbook(new MemoryStream(fileByte));
+                    workbook = new HSSFWorkbook(new MemoryStream(fileByte));
                 }
-                sheet = hssfworkbook.GetSheetAt(0);
+                sheet = workbook.GetSheetAt(0);
                 IRow headerRow = sheet.GetRow(0);
                 // LastCellNum is one past the header's last cell, so a header with gaps keeps its
                 // trailing columns.
@@ -1037,7 +1035,7 @@ namespace TALVARIO.Util
         {
 
             //功能：人民币数字转换成大写 
-            string wxStr = null;
+            string strUpper = null;
             bool isMinus = false;
             if (strAmount.Trim().Substring(0, 1) == "-")
             {
@@ -1189,12 +1187,12 @@ namespace TALVARIO.Util
             {
                 FinallyChinese = "零圆整";
             }
-            wxStr = FinallyChinese;
+            strUpper = FinallyChinese;
             if (isMinus)
             {
-                return "负" + wxStr;
+                return "负" + strUpper;
             }
-            return wxStr;
+            return strUpper;
         }
 
         /// <summary>
