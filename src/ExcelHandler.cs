@@ -211,10 +211,10 @@ namespace TALVARIO.Util {
                                                     cell.SetCellValue(Convert.ToBoolean(fieldValue));
                                                 } else if (fieldValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
                                                     PictureType format = ExcelHandler.GetImageFormat(fieldValue as byte[]);
-                                                    // GetImageFormat returns the default value 0 for
+                                                    // GetImageFormat returns PictureType.None for
                                                     // bytes it cannot read as a picture. No picture is
                                                     // added then, but the cell is still cleared.
-                                                    if (format != 0) {
+                                                    if (format != PictureType.None) {
                                                         int imgId = workbook.AddPicture(fieldValue as byte[], format);
                                                         IClientAnchor anchor;
                                                         if (cell is HSSFCell)
@@ -262,7 +262,7 @@ namespace TALVARIO.Util {
 
                                                     if (fieldValue is byte[]) {  //图片格式、先读取出其格式，然后转成IO对象读取
                                                         PictureType format = ExcelHandler.GetImageFormat(fieldValue as byte[]);
-                                                        if (format != 0) {
+                                                        if (format != PictureType.None) {
                                                             int imgId = workbook.AddPicture(fieldValue as byte[], format);
                                                             IClientAnchor anchor;
                                                             if (cell is HSSFCell)
@@ -334,7 +334,7 @@ namespace TALVARIO.Util {
             if (hsConstants.ContainsKey("fixLines"))
                 fixLines = Convert.ToInt32(hsConstants["fixLines"].ToString());
             if (hsConstants.ContainsKey("lastAppendRows"))
-                lastAppendRows = hsConstants["lastAppendRows"].ToString() == "1" ? true : false;
+                lastAppendRows = hsConstants["lastAppendRows"].ToString() == "1";
 
             //forearch
 
@@ -377,8 +377,7 @@ namespace TALVARIO.Util {
                                         sheetContent.ShiftRows(rowcnt + 1, sheetContent.LastRowNum, -1, true, false);
                                         foreach (NPOI.SS.Util.CellRangeAddress range in moved) sheetContent.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(range.FirstRow > rowcnt ? range.FirstRow - 1 : range.FirstRow, range.LastRow - 1, range.FirstColumn, range.LastColumn));
                                         rowcnt--;
-                                    } catch (Exception ex) {
-                                        string msg = ex.Message;
+                                    } catch {
                                     }
 
                                     // One "{!" cell is enough to drop the whole row, so the
@@ -464,7 +463,7 @@ namespace TALVARIO.Util {
 
         /// <summary>
         /// Returns the NPOI picture type for JPEG, PNG, WMF, EMF or an in-memory bitmap. Unreadable
-        /// bytes or any other format give default(PictureType), which is 0.
+        /// bytes or any other format give PictureType.None.
         /// </summary>
         public static PictureType GetImageFormat(byte[] bytes) {
             try {
@@ -485,7 +484,7 @@ namespace TALVARIO.Util {
                 }
                 ms.Close();
             } catch { }
-            return default(PictureType);
+            return PictureType.None;
         }
 
         static string protectString = "SHEET_PROTECTION_PASSWORD";
@@ -578,11 +577,11 @@ namespace TALVARIO.Util {
                         MatchCollection ms = regex.Matches(value);
                         if (ms.Count > 0) {
                             //单记录 处理
-                            string objname = ms[0].Groups[0].Value.Split('.')[0].ToString();
+                            string objname = ms[0].Groups[0].Value.Split('.')[0];
                             // Each "{!...}" placeholder must hold an object and field separated by
                             // a dot. The field is the second part. This lookup is outside the try,
                             // so a missing dot throws.
-                            string fieldname = ms[0].Groups[0].Value.Split('.')[1].ToString();
+                            string fieldname = ms[0].Groups[0].Value.Split('.')[1];
                             //重置
 
                             if (ms.Count == 1 && value == "{!" + objname + "." + fieldname + "}") {
@@ -609,7 +608,7 @@ namespace TALVARIO.Util {
                             } else {
 
                                 foreach (Match mk in ms) {
-                                    objname = mk.Groups[0].Value.Split('.')[0].ToString();
+                                    objname = mk.Groups[0].Value.Split('.')[0];
                                     fieldname = mk.Groups[0].Value.Split('.')[1].Replace(":unlock", string.Empty);
                                     if (value.IndexOf(":unlock}") != -1) {
                                         value = value.Replace(":unlock", string.Empty);

@@ -271,9 +271,9 @@ namespace TALVARIO.Util
                                                         int pictureIndex = workbook.AddPicture(val as byte[], pictureType);
                                                         IClientAnchor anchor = null;
                                                         if (cell is NPOI.HSSF.UserModel.HSSFCell)
-                                                            anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
+                                                            anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, j, i, j, i);
                                                         else
-                                                            anchor = new NPOI.XSSF.UserModel.XSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
+                                                            anchor = new NPOI.XSSF.UserModel.XSSFClientAnchor(0, 0, 0, 0, j, i, j, i);
                                                         anchor.AnchorType = AnchorType.DontMoveAndResize;// 不移动且不调整大小
                                                         IDrawing patriarch = sheet.CreateDrawingPatriarch();
                                                         patriarch.CreatePicture(anchor, pictureIndex).Resize();
@@ -336,9 +336,9 @@ namespace TALVARIO.Util
                                                             int pictureIndex = workbook.AddPicture(val as byte[], pictureType);
                                                             IClientAnchor anchor = null;
                                                             if (cell is NPOI.HSSF.UserModel.HSSFCell)
-                                                                anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
+                                                                anchor = new NPOI.HSSF.UserModel.HSSFClientAnchor(0, 0, 0, 0, j, i, j, i);
                                                             else
-                                                                anchor = new NPOI.XSSF.UserModel.XSSFClientAnchor(0, 0, 0, 0, (short)j, i, (short)j, i);
+                                                                anchor = new NPOI.XSSF.UserModel.XSSFClientAnchor(0, 0, 0, 0, j, i, j, i);
 
                                                             IDrawing patriarch = sheet.CreateDrawingPatriarch();
                                                             patriarch.CreatePicture(anchor, pictureIndex).Resize();
@@ -422,7 +422,7 @@ namespace TALVARIO.Util
             #region 生成Excel文件
 
             // filename is only computed here and does not affect the returned workbook.
-            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + new Random().Next(100, 999).ToString(); ;
+            string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + new Random().Next(100, 999).ToString();
             if (!StringExt.IsEmpty(path)) filename = path;
             //直接清理没有值的行
             for (int i = 0; i < sheet.LastRowNum; i++)
@@ -460,9 +460,8 @@ namespace TALVARIO.Util
                                         // moved up into it is checked too. A failed shift moves on.
                                         i--;
                                     }
-                                    catch (Exception ex)
+                                    catch
                                     {
-                                        string s = ex.Message;
                                     }
                                     break;
                                 }
@@ -591,7 +590,7 @@ namespace TALVARIO.Util
             cellstyle.BorderBottom = BorderStyle.Thin;
             cellstyle.BorderLeft = BorderStyle.Thin;
             cellstyle.BorderRight = BorderStyle.Thin;
-            cellstyle.BorderTop = BorderStyle.Thin; ;
+            cellstyle.BorderTop = BorderStyle.Thin;
             return cellstyle;
         }
 
@@ -676,18 +675,18 @@ namespace TALVARIO.Util
                         MatchCollection matches = reg.Matches(cellstring);
                         if (matches.Count > 0)
                         {
-                            string tablename = matches[0].Groups[0].Value.Split('.')[0].ToString();
+                            string tablename = matches[0].Groups[0].Value.Split('.')[0];
                             // A {!...} token must contain a "." or indexing [1] throws. The first
                             // token sets the table and column for the single-placeholder fast
                             // path.
-                            string columnname = matches[0].Groups[0].Value.Split('.')[1].ToString();
+                            string columnname = matches[0].Groups[0].Value.Split('.')[1];
                             if (matches.Count == 1 && cellstring == "{!" + tablename + "." + columnname + "}")
                             {
                                 try
                                 {
                                     // The column must exist in srcData. If it does not, the
                                     // exception is swallowed and the cell is left with no value.
-                                    object val = (srcData as DataTable).Rows[i][columnname];
+                                    object val = srcData.Rows[i][columnname];
                                     if (val != null && val != System.DBNull.Value)
                                     {
                                         if (val is String)
@@ -723,7 +722,7 @@ namespace TALVARIO.Util
                             {
                                 foreach (Match match in matches)
                                 {
-                                    tablename = match.Groups[0].Value.Split('.')[0].ToString();
+                                    tablename = match.Groups[0].Value.Split('.')[0];
                                     columnname = match.Groups[0].Value.Split('.')[1].Replace(":unlock", string.Empty);
                                     if (cellstring.IndexOf(":unlock}") != -1)//一次性解锁多个变量也只会解锁一个字段
                                     {

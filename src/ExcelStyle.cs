@@ -530,8 +530,7 @@ namespace TALVARIO.Util
                 columnName = Convert.ToChar(65 + modulo) + columnName;
                 // Strips the remainder just taken, so the division is exact. Example: 28 → modulo
                 // 1 gives "B", (28-1)/26 = 1; then modulo 0 gives "A", result "AB". 26 → modulo 25
-                // gives "Z", (26-25)/26 = 1, then "A" would follow only if the loop continued; 1 →
-                // "A" ends it, so 26 yields "Z".
+                // gives "Z", (26-25)/26 = 0, so 26 yields "Z".
                 columnNumber = (columnNumber - modulo) / 26;
             }
             return columnName;
