@@ -95,8 +95,8 @@ public static class EntityChangeTrackingExtend
                 switch (ecItemAttr.SubItemSort)
                 {
                     case EnumSubItemSort.GeneralProperty:
-                        object oldV = item.GetValue(oldT) ?? null;
-                        object newV = item.GetValue(newT) ?? null;
+                        object oldV = item.GetValue(oldT);
+                        object newV = item.GetValue(newT);
 
                         if (oldV == null && newV == null) continue;
                         // Equal values are compared with Equals, not reference equality, so boxed
@@ -127,8 +127,8 @@ public static class EntityChangeTrackingExtend
 
                         break;
                     case EnumSubItemSort.Subclass:
-                        object oldS = item.GetValue(oldT) ?? null;
-                        object newS = item.GetValue(newT) ?? null;
+                        object oldS = item.GetValue(oldT);
+                        object newS = item.GetValue(newT);
                         if (oldS == null && newS == null) continue;
 
                         EntityChangeLog eclog = new EntityChangeLog();
@@ -149,8 +149,8 @@ public static class EntityChangeTrackingExtend
                         break;
                     case EnumSubItemSort.SubclassSet:
                         IEnumerable<IEntityChange> oldList = (item.GetValue(oldT) as IEnumerable<IEntityChange>) ?? new List<IEntityChange>();
-                        IEnumerable<IEntityChange> listN = (item.GetValue(newT) as IEnumerable<IEntityChange>) ?? new List<IEntityChange>();
-                        if (oldList.Count() == 0 && listN.Count() == 0) continue;
+                        IEnumerable<IEntityChange> newList = (item.GetValue(newT) as IEnumerable<IEntityChange>) ?? new List<IEntityChange>();
+                        if (oldList.Count() == 0 && newList.Count() == 0) continue;
 
                         EntityChangeLog eclogSet = new EntityChangeLog();
                         eclogSet.Operator = "被更改";
@@ -159,49 +159,49 @@ public static class EntityChangeTrackingExtend
 
                         // Old and new entries are paired by Identifies across every combination.
                         // An id that appears twice on one side yields one update per pairing.
-                        var Updates = oldList.SelectMany(o => listN, (o, n) => new { o, n }).Where(a => a.o.Identifies == a.n.Identifies).Select(a => new Tuple<IEntityChange, IEntityChange>(a.o, a.n)).ToList();
+                        var updates = oldList.SelectMany(o => newList, (o, n) => new { o, n }).Where(a => a.o.Identifies == a.n.Identifies).Select(a => new Tuple<IEntityChange, IEntityChange>(a.o, a.n)).ToList();
 
-                        foreach (var a in Updates)
+                        foreach (var a in updates)
                         {
-                            EntityChangeLog UupdateSub = new EntityChangeLog();
-                            UupdateSub.Operator = "更新";
-                            UupdateSub.DisplayName = ecItemAttr.DisplayName ?? "";
-                            UupdateSub.ClassName = ecItemAttr.SubItemType.Name;
-                            GenerateChangeLog(a.Item1, a.Item2, ecItemAttr.SubItemType, UupdateSub);
-                            eclogSet.Logs.Add(UupdateSub);
+                            EntityChangeLog updateSub = new EntityChangeLog();
+                            updateSub.Operator = "更新";
+                            updateSub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            updateSub.ClassName = ecItemAttr.SubItemType.Name;
+                            GenerateChangeLog(a.Item1, a.Item2, ecItemAttr.SubItemType, updateSub);
+                            eclogSet.Logs.Add(updateSub);
                         }
 
                         //被删除的
-                        List<IEntityChange> deletes = oldList.Except(listN, new EntityChangeComparer()).ToList();
+                        List<IEntityChange> deletes = oldList.Except(newList, new EntityChangeComparer()).ToList();
                         foreach (IEntityChange o in deletes)
                         {
-                            EntityChangeLog eventitySub = new EntityChangeLog();
-                            eventitySub.Operator = "删除";
-                            eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
-                            eventitySub.ClassName = ecItemAttr.SubItemType.Name;
+                            EntityChangeLog entitySub = new EntityChangeLog();
+                            entitySub.Operator = "删除";
+                            entitySub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            entitySub.ClassName = ecItemAttr.SubItemType.Name;
 
                             object newO = Activator.CreateInstance(ecItemAttr.SubItemType);
 
-                            GenerateChangeLog(o, newO, ecItemAttr.SubItemType, eventitySub);
+                            GenerateChangeLog(o, newO, ecItemAttr.SubItemType, entitySub);
 
-                            eclogSet.Logs.Add(eventitySub);
+                            eclogSet.Logs.Add(entitySub);
                         }
 
 
                         //被新增的
-                        List<IEntityChange> inserts = listN.Except(oldList, new EntityChangeComparer()).ToList();
+                        List<IEntityChange> inserts = newList.Except(oldList, new EntityChangeComparer()).ToList();
                         foreach (IEntityChange n in inserts)
                         {
-                            EntityChangeLog eventitySub = new EntityChangeLog();
-                            eventitySub.Operator = "添加";
-                            eventitySub.DisplayName = ecItemAttr.DisplayName ?? "";
-                            eventitySub.ClassName = ecItemAttr.SubItemType.Name;
+                            EntityChangeLog entitySub = new EntityChangeLog();
+                            entitySub.Operator = "添加";
+                            entitySub.DisplayName = ecItemAttr.DisplayName ?? "";
+                            entitySub.ClassName = ecItemAttr.SubItemType.Name;
 
                             object oldO = Activator.CreateInstance(ecItemAttr.SubItemType);
 
-                            GenerateChangeLog(oldO, n, ecItemAttr.SubItemType, eventitySub);
+                            GenerateChangeLog(oldO, n, ecItemAttr.SubItemType, entitySub);
 
-                            eclogSet.Logs.Add(eventitySub);
+                            eclogSet.Logs.Add(entitySub);
                         }
 
                         echangeLog.Logs.Add(eclogSet);
@@ -209,7 +209,7 @@ public static class EntityChangeTrackingExtend
                         break;
                 }
             }
-            catch (Exception e)
+            catch
             {
                 continue;
             }

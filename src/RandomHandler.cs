@@ -155,7 +155,7 @@ public class RandomHandler
             bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             return ms.ToArray();
         }
-        catch (Exception e)
+        catch (Exception)
         {
             return null;
         }
@@ -241,10 +241,9 @@ public class RandomHandler
             //绘制字符  
             string word = verifyCode.Substring(i, 1);
 
-            // Alpha is always 255, so the gradient colours are opaque.
-            var fc = Color.FromArgb(random.Next(255, 256), random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
-            var fc2 = Color.FromArgb(random.Next(255, 256), random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
-            using LinearGradientBrush bush = new LinearGradientBrush(new Rectangle(0, 0, bitmap.Width, bitmap.Height), fc, fc2, 1.2f, true);
+            var fc = Color.FromArgb(255, random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
+            var fc2 = Color.FromArgb(255, random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
+            using LinearGradientBrush brush = new LinearGradientBrush(new Rectangle(0, 0, bitmap.Width, bitmap.Height), fc, fc2, 1.2f, true);
 
             // Characters step 21 pixels apart with up to 2 pixels of jitter, which fits within the
             // 22-per-character width.
@@ -252,7 +251,7 @@ public class RandomHandler
 
             using Font font = new Font(Fonts[random.Next(Fonts.Length)], random.Next(14, 18), FontStyle.Bold);
 
-            graphics.DrawString(word, font, bush, point);
+            graphics.DrawString(word, font, brush, point);
         }
 
         //绘制噪点  
@@ -274,10 +273,9 @@ public class RandomHandler
     /// <param name="ran"></param>  
     private static void DrawLine(Graphics gfc, Bitmap img, Random ran)
     {
-        var random = new Random();
         for (int i = 0; i < 10; i++)
         {
-            Color clr = Color.FromArgb(random.Next(0, 256), random.Next(0, 256), random.Next(0, 256), random.Next(0, 256));
+            Color clr = Color.FromArgb(ran.Next(0, 256), ran.Next(0, 256), ran.Next(0, 256), ran.Next(0, 256));
             int x1 = ran.Next(img.Width);
             int y1 = ran.Next(img.Height);
             int x2 = ran.Next(img.Width);
