@@ -57,7 +57,7 @@ namespace TALVARIO.Util
             }
             return _database;
         }
-        private static IMongoCollection<T> GetColletion<T>(string collectionName) where T : class, new()
+        private static IMongoCollection<T> GetCollection<T>(string collectionName) where T : class, new()
         {
             return Instance.GetCollection<T>(collectionName);
 
@@ -134,7 +134,7 @@ namespace TALVARIO.Util
                 col.InsertOne(t);
                 return 1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -146,7 +146,7 @@ namespace TALVARIO.Util
                 string collectionName = typeof(T).Name;
                 return Insert(collectionName, t);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -155,11 +155,11 @@ namespace TALVARIO.Util
         {
             try
             {
-                var colleciton = Instance.GetCollection<T>(collectionName);
-                await colleciton.InsertOneAsync(t);
+                var collection = Instance.GetCollection<T>(collectionName);
+                await collection.InsertOneAsync(t);
                 return 1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -172,7 +172,7 @@ namespace TALVARIO.Util
                 col.InsertMany(list);
                 return 1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -184,7 +184,7 @@ namespace TALVARIO.Util
                 string collectionName = typeof(T).Name;
                 return InsertMany(collectionName, list);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -193,11 +193,11 @@ namespace TALVARIO.Util
         {
             try
             {
-                var colleciton = Instance.GetCollection<T>(collectionName);
-                await colleciton.InsertManyAsync(list);
+                var collection = Instance.GetCollection<T>(collectionName);
+                await collection.InsertManyAsync(list);
                 return 1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return 0;
             }
@@ -588,8 +588,8 @@ namespace TALVARIO.Util
         {
             try
             {
-                var colleciton = Instance.GetCollection<T>(collectionName);
-                return await colleciton.DeleteManyAsync(filter);
+                var collection = Instance.GetCollection<T>(collectionName);
+                return await collection.DeleteManyAsync(filter);
             }
             catch (Exception ex)
             {
@@ -630,8 +630,8 @@ namespace TALVARIO.Util
         {
             try
             {
-                var colleciton = Instance.GetCollection<T>(collectionName);
-                return await colleciton.CountDocumentsAsync(filter);
+                var collection = Instance.GetCollection<T>(collectionName);
+                return await collection.CountDocumentsAsync(filter);
             }
             catch (Exception ex)
             {
@@ -666,7 +666,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     // The combined projection already holds the definitions, so clearing the list
@@ -704,7 +704,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     lstProjFields?.Clear();
@@ -738,7 +738,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     lstProjFields?.Clear();
@@ -802,7 +802,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     lstProjFields?.Clear();
@@ -851,7 +851,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     lstProjFields?.Clear();
@@ -937,7 +937,7 @@ namespace TALVARIO.Util
                     var lstProjFields = new List<ProjectionDefinition<T>>();
                     for (int i = 0; i < field.Length; i++)
                     {
-                        lstProjFields.Add(Builders<T>.Projection.Include(field[i].ToString()));
+                        lstProjFields.Add(Builders<T>.Projection.Include(field[i]));
                     }
                     var projection = Builders<T>.Projection.Combine(lstProjFields);
                     lstProjFields?.Clear();
@@ -965,8 +965,8 @@ namespace TALVARIO.Util
         {
             try
             {
-                var colleciton = Instance.GetCollection<T>(collectionName);
-                var count = await colleciton.CountDocumentsAsync(filter);
+                var collection = Instance.GetCollection<T>(collectionName);
+                var count = await collection.CountDocumentsAsync(filter);
                 return count > 0;
             }
             catch (Exception ex)
