@@ -36,8 +36,8 @@ namespace TALVARIO.Util
         /// <returns></returns>
         public static IWorkbook Export(byte[] templateFileByte, DataSet ds, string excelType = "xls", bool allowEditExcel = true, bool isOpen = true, String path = "")
         {
-            MemoryStream _File = new MemoryStream(templateFileByte);
-            return Execute(_File, ds, excelType, allowEditExcel, isOpen, path);
+            MemoryStream memStream = new MemoryStream(templateFileByte);
+            return Execute(memStream, ds, excelType, allowEditExcel, isOpen, path);
         }
 
         /// <summary>
